@@ -97,10 +97,10 @@ namespace BrimeVel.Common.Linq {
             // Cloning gives a writable copy. Read-only cultures such as the invariant culture
             // would throw if changed directly.
             var newCulture = (CultureInfo) culture.Clone();
-            // The separators are quoted literals, so the formatted output always contains '-' and
-            // ':' whatever the culture.
-            newCulture.DateTimeFormat.DateSeparator = Iso8601DateSeparator;
-            newCulture.DateTimeFormat.TimeSeparator = Iso8601TimeSeparator;
+            // The separators are the plain characters (not the quoted pattern literals), so "/" and
+            // ":" in any format give '-' and ':' whatever the culture.
+            newCulture.DateTimeFormat.DateSeparator = "-";
+            newCulture.DateTimeFormat.TimeSeparator = ":";
             newCulture.DateTimeFormat.LongDatePattern = Iso8601DateFormat;
             newCulture.DateTimeFormat.LongTimePattern = Iso8601TimeFormat;
             // MonthDayPattern is set to the full date-time pattern, so the "M" format also yields
