@@ -468,9 +468,9 @@ namespace EvveVex.ApplicationHost {
         }
       )) {
         var packageFile = new FileInfo(fileMap.FullPath);
-        // Files under lib\ are installed with that prefix removed; for example lib\net48\App.dll
-        // becomes net48\App.dll. A path of exactly lib\ is copied unchanged.
-        var relativePackageFilePath = fileMap.RelativePath.IndexOf(@"lib\") == 0 && fileMap.RelativePath.Length > 4
+        // Files under lib\ (or lib/) are installed with that prefix removed; for example
+        // lib\net48\App.dll becomes net48\App.dll. A path of exactly lib\ is copied unchanged.
+        var relativePackageFilePath = (fileMap.RelativePath.IndexOf(@"lib\") == 0 || fileMap.RelativePath.IndexOf("lib/") == 0) && fileMap.RelativePath.Length > 4
           ? fileMap.RelativePath.Substring(4)
           : fileMap.RelativePath;
 
@@ -845,7 +845,7 @@ namespace EvveVex.ApplicationHost {
             }
             catch (Exception restoreError) {
               canDeleteBackup = false;
-              throw new AggregateException(String.Format(CultureInfo.InvariantCulture, Resources.ApplicationHostEngine_ApplicationUpdateRollbackError, backup.FullName), restoreError, e);
+              throw new AggregateException(String.Format(CultureInfo.InvariantCulture, Resources.ApplicationHostEngine_ApplicationUpdateRollbackError, application.Name, application.PackageVersion, backup.FullName), restoreError, e);
             }
             throw;
           }
@@ -1162,7 +1162,12 @@ namespace EvveVex.ApplicationHost {
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        AppDomain.MonitoringIsEnabled = true;
+        try {
+          AppDomain.MonitoringIsEnabled = true;
+        }
+        catch (NotImplementedException) {
+          // Mono has no per-domain monitoring; runtime status then shows its stored values.
+        }
         // Removing local packages is useful because it allows for previously-downloaded package
         // files to be deleted, for example if they have been corrupted, to save the user having
         // to modify the application package directory

@@ -38,7 +38,7 @@ namespace EvveVex.ApplicationHost {
     /// its configuration exists.
     /// </summary>
     static ApplicationHostService() {
-      BrimeVel.Common.Logging.LogUtility.Init(SR.LogDirectoryPath, null);
+      LogUtility.Init(ApplicationHostUtility.LogFilesPath, null);
 
       Log = log4net.LogManager.GetLogger(typeof(ApplicationHostService));
     }

@@ -57,7 +57,7 @@ namespace EvveVex.ApplicationHost {
     /// </param>
     private static void InitLog(string logFileSuffix) {
 
-      LogUtility.Init(logFileSuffix, null);
+      LogUtility.Init(ApplicationHostUtility.LogFilesPath, logFileSuffix);
 
       Log = LogManager.GetLogger("Application Host");
       CanLogDebug = Log.IsDebugEnabled;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using EvveVex.Interfaces;
 using EvveVex.Scheduler;
 using EvveVex.Model;
 

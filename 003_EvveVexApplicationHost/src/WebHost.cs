@@ -44,7 +44,7 @@ namespace EvveVex.ApplicationHost
             {
                 IgnoreSerializableAttribute = true
             };
-            httpConfiguration.AddQueryStringFormatSelector("format");
+            BrimeVel.Http.Utility.AddQueryStringFormatMapping("format", httpConfiguration);
             httpConfiguration.MapHttpAttributeRoutes();
             // Middleware runs in the order it is registered, so Web API sees each request before
             // SignalR and Nancy.

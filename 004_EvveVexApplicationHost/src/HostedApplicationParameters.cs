@@ -141,7 +141,7 @@ namespace EvveVex.ApplicationHost {
       // Whitespace-only names are rejected because Name becomes part of the logger name once Run
       // is called.
       if (String.IsNullOrWhiteSpace(name))
-        throw new ArgumentException(Resources.HostedApplicationParameters_InvalidName, nameof(name));
+        throw new ArgumentException(String.Format(System.Globalization.CultureInfo.CurrentCulture, Resources.HostedApplicationParameters_InvalidName, Environment.NewLine), nameof(name));
 
       this.Name                   = name;
       this.HostUrl                = hostUrl;

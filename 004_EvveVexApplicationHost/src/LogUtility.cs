@@ -58,5 +58,17 @@ namespace EvveVex.ApplicationHost
             log4net.Config.XmlConfigurator.ConfigureAndWatch (logConfigFile);
             _isInitialised = true;
         }
+
+        /// <summary>
+        /// Configures log4net for the application host, writing its log to
+        /// <paramref name="logFilesPath"/>.
+        /// </summary>
+        internal static void Init (string logFilesPath, string logFileSuffix)
+        {
+            var parameters = new HostedApplicationParameters (ApplicationHostUtility.ApplicationName, null, null, null, TimeSpan.Zero);
+            parameters.AdditionalParameters[LogPathApplicationParameter] = logFilesPath;
+            parameters.AdditionalParameters[LogFileSuffixApplicationParameter] = logFileSuffix;
+            Init (parameters);
+        }
     }
 }

@@ -1,12 +1,20 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace EvveVex {
     /// <summary>
     /// An <see cref="IDataStore"/> keeping each value as JSON in a file <c>&lt;namespace&gt;.&lt;key&gt;.json</c> under a folder. Thread-safe.
     /// </summary>
     public class FileSystemDataStore : IDataStore {
+
+        /// <summary>
+        /// [Serializable] types are stored by their fields, so a [NonSerialized] field stays out of the store.
+        /// </summary>
+        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings {
+            ContractResolver = new DefaultContractResolver { IgnoreSerializableAttribute = false }
+        };
 
         private readonly object _sync = new object();
         private bool _disposed;
@@ -70,7 +78,7 @@ namespace EvveVex {
             lock (_sync) {
                 ThrowIfDisposed();
                 var json = Read(@namespace, key);
-                return json == null ? default(T) : JsonConvert.DeserializeObject<T>(json);
+                return json == null ? default(T) : JsonConvert.DeserializeObject<T>(json, Settings);
             }
         }
 
@@ -78,7 +86,7 @@ namespace EvveVex {
         public void SetValue<T>(string @namespace, string key, T value) {
             lock (_sync) {
                 ThrowIfDisposed();
-                Write(@namespace, key, JsonConvert.SerializeObject(value, Formatting.Indented));
+                Write(@namespace, key, JsonConvert.SerializeObject(value, Formatting.Indented, Settings));
             }
         }
 

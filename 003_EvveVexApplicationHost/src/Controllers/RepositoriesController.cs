@@ -16,8 +16,6 @@ using log4net;
 
 using NuGet;
 
-using IpaExtensions = BrimeVel.Common.Extensions;
-
 namespace EvveVex.ApplicationHost.Controllers {
   [SuppressMessage("Design", "CA1062:Validate arguments of public methods")]
   [RoutePrefix("api/configuration/repositories")]

@@ -16,7 +16,7 @@ namespace EvveVex.ApplicationHost.Hubs {
     public class StatusHub : Hub {
 
         // The current application manager instance.
-        private static readonly IApplicationManager ApplicationManager = ApplicationHostUtility.GetService<IApplicationManager>(throwIfUndefined: true);
+        private static readonly IApplicationManager ApplicationManager = ApplicationHostUtility.GetService<IApplicationManager>(throwOnNotRegistered: true);
 
         // Latest status update value per app.
         private static readonly ConcurrentDictionary<string, ApplicationStatusUpdate> LatestUpdate = new ConcurrentDictionary<string, ApplicationStatusUpdate>();

@@ -51,7 +51,7 @@ namespace EvveVex.ApplicationHost.Model {
     static AppStoreConnectionInformation() {
       var config = Utility.CreateMessageHandlerConfigurationDelegate(null, null);
 
-      HttpClientFactory.Default.AddOrUpdateConfiguration(nameof(AppStoreConnectionInformation), builder => {
+      BrimeVel.Http.HttpClientFactory.Default.AddOrUpdateConfiguration(nameof(AppStoreConnectionInformation), builder => {
         config(builder);
         // Request and response logging is hooked up only when the primary handler supports
         // before-send callbacks; other handlers get the base configuration alone.
@@ -244,7 +244,7 @@ namespace EvveVex.ApplicationHost.Model {
 
       // The refresh reuses the client secret and sends the stored refresh token. The server may
       // rotate that token, so the new one is stored below.
-      var response = await HttpClientFactory.Default.CreateClient(nameof(AppStoreConnectionInformation)).PostAsync(tokenEndpoint, new FormUrlEncodedContent(new List<KeyValuePair<string, string>>() {
+      var response = await BrimeVel.Http.HttpClientFactory.Default.CreateClient(nameof(AppStoreConnectionInformation)).PostAsync(tokenEndpoint, new FormUrlEncodedContent(new List<KeyValuePair<string, string>>() {
         new KeyValuePair<string, string>("grant_type", "refresh_token"),
         new KeyValuePair<string, string>("refresh_token", RefreshToken),
         new KeyValuePair<string, string>("client_id", clientId),

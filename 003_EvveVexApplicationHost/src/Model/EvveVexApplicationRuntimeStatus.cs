@@ -51,10 +51,9 @@ namespace EvveVex.ApplicationHost.Model {
     /// </summary>
     public TimeSpan TotalProcessorTime {
       get {
-        // Reads live from the domain on every call. The runtime throws if
-        // AppDomain.MonitoringIsEnabled is off, and throws if the domain has already been
-        // unloaded.
-        return this.appDomain == null
+        // Reads live from the domain on every call while monitoring is on (it is never on under
+        // Mono); throws if the domain has already been unloaded.
+        return this.appDomain == null || !AppDomain.MonitoringIsEnabled
           ? this.totalProcessorTime
           : this.appDomain.MonitoringTotalProcessorTime;
       }
@@ -68,7 +67,7 @@ namespace EvveVex.ApplicationHost.Model {
       get {
         // Survived memory is the runtime's figure as of the last full garbage collection, so it
         // lags behind current allocation.
-        return this.appDomain == null
+        return this.appDomain == null || !AppDomain.MonitoringIsEnabled
           ? this.memorySize
           : this.appDomain.MonitoringSurvivedMemorySize;
       }

@@ -40,7 +40,7 @@ namespace EvveVex.ApplicationHost.Modules {
         /// </summary>
         public AppStoreModule() : base("/AppStore") {
 
-            Get["/", allowSyncCompletion: true] = async (_, ct) => {
+            Get["/", runAsync: true] = async (_, ct) => {
                 // Shows the stored link state alongside the installed marketplace application,
                 // looked up by the template's name.
                 ViewBag.AppStoreConnectionInformation = ApplicationHostUtility.GetAppStoreAccessToken();
@@ -110,7 +110,7 @@ namespace EvveVex.ApplicationHost.Modules {
             };
 
 
-            Get["/auth/callback", allowSyncCompletion: true] = async (_, ct) => {
+            Get["/auth/callback", runAsync: true] = async (_, ct) => {
 
                 Log.Info("An OAuth callback has been received; starting callback validation.");
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using EvveVex.ApplicationHost.Model;
 
 using Nancy;
-using Nancy.ModelBinding;
 
 namespace EvveVex.ApplicationHost.Modules {
     /// <summary>

@@ -277,7 +277,7 @@ namespace EvveVex.ApplicationHost.PackageManagement {
         internal static IPackage GetPackage(IPackageManager packageManager, string id, bool allowPreReleasePackages) {
             // A null version leaves the choice of version to the repository, and the local
             // repository is not searched.
-            var package = packageManager.SourceRepository.FindPackage(id, null, null, allowPreReleasePackages, false);
+            var package = packageManager.SourceRepository.FindPackage(id, (SemanticVersion)null, null, allowPreReleasePackages, false);
             return package;
         }
 
