@@ -81,6 +81,8 @@ namespace Nancy.ViewEngines.Razor {
             var references = _configuration.GetAssemblyNames()
                 .Select(name => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.Load(name))
                 .Concat(new[] { typeof(NancyRazorViewBase).Assembly, typeof(NancyContext).Assembly, typeof(Microsoft.CSharp.RuntimeBinder.Binder).Assembly, typeof(Enumerable).Assembly })
+                // Like Nancy, views also see the assemblies already loaded into the domain.
+                .Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location)))
                 .Select(a => a.Location).Distinct().ToArray();
             using (var provider = new CSharpCodeProvider()) {
                 var result = provider.CompileAssemblyFromDom(new CompilerParameters(references) { GenerateInMemory = true }, code.GeneratedCode);
