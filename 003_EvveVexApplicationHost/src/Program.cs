@@ -198,6 +198,10 @@ namespace EvveVex.ApplicationHost {
       else if (uninstallService) {
         return UninstallService();
       }
+      else if (Environment.OSVersion.Platform == PlatformID.Unix) {
+        // Mono's shell execute finds xdg-open for a URL but never starts it, so the opener is started by name.
+        System.Diagnostics.Process.Start("xdg-open", ApplicationHostUtility.AdministrationInterfaceUrl);
+      }
       else {
         System.Diagnostics.Process.Start(ApplicationHostUtility.AdministrationInterfaceUrl);
       }
@@ -342,7 +346,7 @@ namespace EvveVex.ApplicationHost {
       }
       catch (Exception e) {
         Console.ForegroundColor = ConsoleColor.Red;
-        Console.WriteLine("Service install error: " + e.Message, e);
+        Console.WriteLine("Service install error: " + e.Message);
         Console.ResetColor();
         return 1;
       }
@@ -417,7 +421,7 @@ namespace EvveVex.ApplicationHost {
       }
       catch (Exception e) {
         Console.ForegroundColor = ConsoleColor.Red;
-        Console.WriteLine("Service uninstall error: " + e.Message, e);
+        Console.WriteLine("Service uninstall error: " + e.Message);
         Console.ResetColor();
         return 1;
       }
