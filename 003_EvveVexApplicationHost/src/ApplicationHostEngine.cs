@@ -874,8 +874,9 @@ namespace EvveVex.ApplicationHost {
           }
 
           // The stored version is changed only after files were copied; a failed install leaves
-          // PackageVersion at the old value.
+          // PackageVersion at the old value. A one-off update request is done, so it is not stored.
           application.PackageVersion = latestPackage.Version.ToString();
+          application.UpdateOnce = false;
           if (applicationManager != null) {
             await applicationManager.CreateOrUpdateApplication(application)
               .ConfigureAwait(false);

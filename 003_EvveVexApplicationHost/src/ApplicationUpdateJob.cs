@@ -79,7 +79,8 @@ namespace EvveVex.ApplicationHost {
                 continue;
               }
 
-              var startApplication = false;
+              // An application that the update stopped is started again, also when the update failed.
+              var startApplication = ApplicationHostEngine.IsRunning(application, out _);
 
               // Update application if required.
               try {
