@@ -234,16 +234,21 @@ namespace EvveVex.ApplicationHost {
     /// The App Store client ID.
     /// </summary>
     internal static string AppStoreClientId {
-      // The setting name for the client ID is defined but not read here; the default is always
-      // returned.
-      get { return DefaultAppStoreClientId; }
+      // The default is returned when the setting is missing or blank.
+      get {
+        var clientId = ApplicationSettings.Get(AppStoreClientIdSettingName);
+        return string.IsNullOrWhiteSpace(clientId) ? DefaultAppStoreClientId : clientId;
+      }
     }
 
     /// <summary>
     /// The App Store client secret.
     /// </summary>
     internal static string AppStoreClientSecret {
-      get { return DefaultAppStoreClientSecret; }
+      get {
+        var clientSecret = ApplicationSettings.Get(AppStoreClientSecretSettingName);
+        return string.IsNullOrWhiteSpace(clientSecret) ? DefaultAppStoreClientSecret : clientSecret;
+      }
     }
 
     /// <summary>

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EvveVex.Tests {
+    /// <summary>
+    /// App Store mode (job 17) through the running program: the /AppStore page, OAuth register, callback and unregister
+    /// against the App Store stand-in, the token refresh job and the App Store Connect application.
+    /// </summary>
+    public class AppStoreTests {
+        private const string ClientId = "test-client", Secret = "c3RhbmQtaW4gc2VjcmV0"; // Base64 of "stand-in secret"
+        private static readonly TimeSpan Minute = TimeSpan.FromSeconds(60);
+
+        /// <summary>The sample application's packages, made by its build (a reference of this project).</summary>
+        private static string Packages => Path.Combine(Path.GetDirectoryName(HostProcess.ExePath), "..", "..", "..", "..", "examples",
+            "SampleApplication", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "packages");
+
+        private static AppStoreProcess Store(int expiresIn = 3600) =>
+            new AppStoreProcess(Packages, $"--client-id {ClientId} --client-secret {Secret} --expires-in {expiresIn}");
+
+        private static HostProcess Host(AppStoreProcess store) => new HostProcess("--AppStore", new Dictionary<string, string> {
+            ["applicationHostEngine.appStoreBaseUrl"] = store.BaseUrl,
+            ["applicationHostEngine.appStoreClientId"] = ClientId,
+            ["applicationHostEngine.appStoreClientSecret"] = Secret,
+            ["applicationHostEngine.appStorePackageName"] = "SampleApplication"
+        });
+
+        private static string Page(HostProcess host) => host.Client.GetStringAsync("AppStore").Result;
+
+        /// <summary>Posts one of the page's forms, with or without its CSRF field.</summary>
+        private static Task<HttpResponseMessage> Post(HostProcess host, string path, bool csrf = true) {
+            var fields = new Dictionary<string, string>();
+            if (csrf) {
+                fields["NCSRF"] = Regex.Match(Page(host), "name=\"NCSRF\" value=\"([^\"]+)\"").Groups[1].Value;
+            }
+            return host.Client.PostAsync("AppStore/auth/" + path, new FormUrlEncodedContent(fields));
+        }
+
+        /// <summary>Registers as a browser would: the form, the stand-in's authorize URL, the callback; waits for the link.</summary>
+        private static async Task Link(HostProcess host, AppStoreProcess store) {
+            var authorize = (await Post(host, "register")).Headers.Location;
+            Assert.StartsWith(store.BaseUrl + "/AuthorizationServer/OAuth/Authorize?response_type=code&client_id=" + ClientId, authorize.AbsoluteUri);
+            var callback = (await host.Client.GetAsync(authorize)).Headers.Location;
+            Assert.StartsWith(host.BaseUrl + "/AppStore/auth/callback?code=", callback.AbsoluteUri);
+            Assert.Equal($"/{host.Name}/AppStore", (await host.Client.GetAsync(callback)).Headers.Location.OriginalString);
+            HostProcess.WaitFor(() => Page(host).Contains("<b>App Store User</b>"), Minute);
+        }
+
+        private static int Told(HostProcess host) => Regex.Matches(host.Output, "Message from the host: appstore:accesstoken").Count;
+
+        [Fact]
+        public async Task RootGoesToTheAppStorePageWhichShowsNoLinkYet() {
+            using (var store = Store())
+            using (var host = Host(store)) {
+                var root = await host.Client.GetAsync("");
+                Assert.Equal(HttpStatusCode.SeeOther, root.StatusCode);
+                Assert.Equal($"/{host.Name}/AppStore", root.Headers.Location.OriginalString);
+                Assert.Contains("not linked to an App Store account", Page(host));
+                Assert.Contains("The application is not installed", Page(host));
+            }
+        }
+
+        [Fact]
+        public async Task RegisterLinksTheAccountAndRunsAppStoreConnectWithTheToken() {
+            using (var store = Store())
+            using (var host = Host(store)) {
+                await Link(host, store);
+                // Started with a token that is still valid, the application asks the host for it.
+                HostProcess.WaitFor(() => Page(host).Contains(">Running<") && host.Output.Contains("App Store access token: received"), Minute);
+                var app = JArray.Parse(await host.Client.GetStringAsync("api/configuration/applications")).Single();
+                Assert.Equal("App Store Connect", (string) app["Name"]);
+                Assert.True((bool) app["IsAppStoreApplication"] && (bool) app["IsEnabled"]);
+                Assert.Contains("/gestalt/nuget/FindPackagesById()?$filter=IsLatestVersion&$orderby=Version desc&$top=1&id='SampleApplication' -> 200", store.Output);
+            }
+        }
+
+        [Fact]
+        public async Task FormsWithoutTheCsrfFieldAndBadCallbacksAreRefused() {
+            using (var store = Store())
+            using (var host = Host(store)) {
+                Assert.Equal(HttpStatusCode.Forbidden, (await Post(host, "register", false)).StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, (await Post(host, "unregister", false)).StatusCode);
+                var wrongState = await host.Client.GetAsync("AppStore/auth/callback?code=x&state=wrong");
+                Assert.Equal($"/{host.Name}/AppStore", wrongState.Headers.Location.OriginalString);
+                var denied = await host.Client.GetStringAsync("AppStore/auth/callback?error=access_denied&error_description=No%20thanks");
+                Assert.Contains("could not be linked", denied);
+                Assert.Contains("No thanks", denied);
+
+                // A valid state with a code the App Store does not know: the token request fails with invalid_grant.
+                var callback = (await host.Client.GetAsync((await Post(host, "register")).Headers.Location)).Headers.Location.AbsoluteUri;
+                var refused = await host.Client.GetStringAsync(Regex.Replace(callback, "code=[^&]+", "code=unknown"));
+                Assert.Contains("<td>invalid_grant</td>", refused);
+                Assert.Contains("not linked", Page(host));
+            }
+        }
+
+        [Fact]
+        public async Task TheRefreshJobRenewsAnExpiringTokenAndTellsTheApplication() {
+            using (var store = Store(60))
+            using (var host = Host(store)) {
+                await Link(host, store);
+                HostProcess.WaitFor(() => Told(host) > 0, Minute);
+                var told = Told(host);
+                var expiry = Regex.Match(Page(host), "expires ([^<]+)").Groups[1].Value;
+                // The job runs every 30 seconds and refreshes a token that expires within five minutes.
+                HostProcess.WaitFor(() => !Page(host).Contains(expiry) && Told(host) > told, TimeSpan.FromSeconds(90));
+            }
+        }
+
+        [Fact]
+        public async Task UnregisterRemovesTheTokenAndDisablesAppStoreConnect() {
+            using (var store = Store())
+            using (var host = Host(store)) {
+                await Link(host, store);
+                HostProcess.WaitFor(() => Page(host).Contains(">Running<"), Minute);
+                var response = await Post(host, "unregister");
+                Assert.Equal($"/{host.Name}/AppStore", response.Headers.Location.OriginalString);
+                HostProcess.WaitFor(() => Page(host).Contains(">Disabled<"), Minute);
+                Assert.Contains("not linked to an App Store account", Page(host));
+                Assert.False((bool) JArray.Parse(await host.Client.GetStringAsync("api/configuration/applications"))[0]["IsEnabled"]);
+            }
+        }
+    }
+}
