@@ -64,7 +64,9 @@ namespace EvveVex.Tests {
             Assert.Contains(">Folder</Name>", await _host.Client.GetStringAsync("api/configuration/repositories/Folder?format=xml"));
 
             Assert.True((await Post("api/configuration/applications", new { Name = "UsesFolder", PackageName = "Demo.Package", PackageVersion = "1.2.0", RepositoryName = "Folder" })).IsSuccessStatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client.DeleteAsync("api/configuration/repositories/Folder")).StatusCode);
+            var inUse = await _host.Client.DeleteAsync("api/configuration/repositories/Folder");
+            Assert.Equal(HttpStatusCode.BadRequest, inUse.StatusCode);
+            Assert.Contains("Cannot remove repository 'Folder'", await inUse.Content.ReadAsStringAsync());
             Assert.True((await _host.Client.DeleteAsync("api/configuration/applications/UsesFolder")).IsSuccessStatusCode);
             Assert.True((await _host.Client.DeleteAsync("api/configuration/repositories/Folder")).IsSuccessStatusCode);
             Assert.DoesNotContain("\"Folder\"", await _host.Client.GetStringAsync("api/configuration/repositories"));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -115,7 +116,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         // A repository cannot be removed while any configured application still names it. The name
         // match ignores case, so "Main" and "main" count as the same repository.
         if ((await ApplicationHostUtility.DependencyResolver.Resolve<IApplicationManager>().GetApplications().ConfigureAwait(false)).Any(x => string.Equals(x.RepositoryName, repo.Name, StringComparison.OrdinalIgnoreCase))) {
-          return BadRequest(Properties.Resources.RepositoryManager_CannotDeleteInUseRepository);
+          return BadRequest(string.Format(CultureInfo.CurrentCulture, Properties.Resources.RepositoryManager_CannotDeleteInUseRepository, repo.Name));
         }
         await _repo.DeleteRepository(name).ConfigureAwait(false);
         return StatusCode(HttpStatusCode.NoContent);
