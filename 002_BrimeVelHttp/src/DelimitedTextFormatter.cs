@@ -51,9 +51,7 @@ namespace BrimeVel.Http {
         /// <returns>
         /// The text to write.
         /// </returns>
-        protected virtual string FormatValue(string value) {
-            return value ?? string.Empty;
-        }
+        protected abstract string FormatValue(string value);
 
 
         /// <inheritdoc/>

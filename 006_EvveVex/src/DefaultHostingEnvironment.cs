@@ -28,7 +28,7 @@ namespace EvveVex {
         /// </summary>
         internal void AddService(Action start) {
             lock (_services) {
-                if (IsInitialized) {
+                if (_isInitialized) {
                     start();
                 }
                 else {
@@ -38,17 +38,17 @@ namespace EvveVex {
         }
 
         /// <summary>
-        /// Gets a value indicating whether <see cref="Initialize"/> has run.
+        /// Whether <see cref="Initialize"/> has run.
         /// </summary>
-        internal bool IsInitialized { get; private set; }
+        private bool _isInitialized;
 
         /// <inheritdoc />
         public void Initialize() {
             lock (_services) {
-                if (IsInitialized) {
+                if (_isInitialized) {
                     return;
                 }
-                IsInitialized = true;
+                _isInitialized = true;
                 _services.ForEach(x => x());
                 _services.Clear();
             }

@@ -22,19 +22,10 @@ namespace EvveVex {
         private readonly IHostingEnvironment _environment;
 
         /// <summary>
-        /// Gets a value indicating whether the engine is running.
-        /// </summary>
-        internal bool IsRunning { get; private set; }
-
-        /// <summary>
         /// Starts the engine; it stops when the environment shuts down.
         /// </summary>
         internal void Start() {
-            IsRunning = !_environment.CancellationToken.IsCancellationRequested;
-            _environment.CancellationToken.Register(() => {
-                IsRunning = false;
-                Log.Info("EvveVex engine stopped.");
-            });
+            _environment.CancellationToken.Register(() => Log.Info("EvveVex engine stopped."));
             Log.Info("EvveVex engine started.");
         }
     }
@@ -49,12 +40,7 @@ namespace EvveVex {
         /// </summary>
         public static EvveVexEngine AddEvveVexEngineService(this IHostingEnvironment environment) {
             var engine = new EvveVexEngine(environment ?? throw new ArgumentNullException(nameof(environment)));
-            if (environment is DefaultHostingEnvironment env) {
-                env.AddService(engine.Start);
-            }
-            else {
-                engine.Start();
-            }
+            ((DefaultHostingEnvironment)environment).AddService(engine.Start);
             return engine;
         }
     }

@@ -16,9 +16,7 @@ namespace EvveVex {
         /// </summary>
         public static Task<IEnumerable<T>> ResolveComponents<T>(this IDependencyResolver resolver, CancellationToken cancellationToken) {
             cancellationToken.ThrowIfCancellationRequested();
-            var components = (resolver ?? DataSourceManager.DependencyResolver) is ScopedDependencyResolver r
-                ? r.ResolveAll<T>().ToArray()
-                : new T[0];
+            var components = ((ScopedDependencyResolver)(resolver ?? DataSourceManager.DependencyResolver)).ResolveAll<T>().ToArray();
             return Task.FromResult<IEnumerable<T>>(components);
         }
     }

@@ -23,14 +23,8 @@ namespace EvveVex {
         /// Creates a store named <paramref name="name"/> keeping its files under <paramref name="path"/>.
         /// </summary>
         public FileSystemDataStore(string name, string path) {
-            Name = name;
             RootPath = path ?? throw new ArgumentNullException(nameof(path));
         }
-
-        /// <summary>
-        /// Gets the name of the store.
-        /// </summary>
-        public string Name { get; }
 
         /// <summary>
         /// Gets the folder holding the store's files.
@@ -40,7 +34,7 @@ namespace EvveVex {
         /// <summary>
         /// Gets the path of the flat file for a value.
         /// </summary>
-        protected string GetFlatFilePath(string @namespace, string key) {
+        private string GetFlatFilePath(string @namespace, string key) {
             return Path.Combine(RootPath, Uri.EscapeDataString(@namespace) + "." + Uri.EscapeDataString(key) + ".json");
         }
 
@@ -107,15 +101,8 @@ namespace EvveVex {
         /// <inheritdoc />
         public void Dispose() {
             lock (_sync) {
-                Dispose(true);
                 _disposed = true;
             }
-            GC.SuppressFinalize(this);
         }
-
-        /// <summary>
-        /// Releases the store's resources.
-        /// </summary>
-        protected virtual void Dispose(bool disposing) { }
     }
 }

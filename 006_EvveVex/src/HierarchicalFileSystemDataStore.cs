@@ -73,10 +73,5 @@ namespace EvveVex {
             }
             _cache.Remove(file);
         }
-
-        /// <inheritdoc />
-        protected override void Dispose(bool disposing) {
-            _cache.Clear();
-        }
     }
 }

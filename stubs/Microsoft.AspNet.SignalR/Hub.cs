@@ -129,6 +129,15 @@ namespace Microsoft.AspNet.SignalR {
         internal static JsonSerializer Serializer => GlobalHost.DependencyResolver.GetService(typeof(JsonSerializer)) as JsonSerializer ?? JsonSerializer.CreateDefault();
 
         /// <summary>
+        /// Serializes <paramref name="value"/> to JSON with the <see cref="Serializer"/>.
+        /// </summary>
+        internal static string Serialize(object value) {
+            var writer = new StringWriter();
+            Serializer.Serialize(writer, value);
+            return writer.ToString();
+        }
+
+        /// <summary>
         /// Serializes <paramref name="message"/> once and queues it for every client without waiting;
         /// nothing happens without clients and a serialization error drops the message.
         /// </summary>
@@ -138,9 +147,7 @@ namespace Microsoft.AspNet.SignalR {
             }
             string json;
             try {
-                var writer = new StringWriter();
-                Serializer.Serialize(writer, message);
-                json = writer.ToString();
+                json = Serialize(message);
             }
             catch (Exception) {
                 return;

@@ -23,7 +23,7 @@ namespace Owin {
         /// and &lt;base&gt;/signalr/invoke (POST {Hub, Method, Args}: calls the hub method, answers its JSON result).
         /// </summary>
         public static IAppBuilder MapSignalR(this IAppBuilder app) {
-            var root = (app.Properties.TryGetValue("host.BasePath", out var value) ? value as string : null) + "/signalr/";
+            var root = (string)app.Properties["host.BasePath"] + "/signalr/";
             return app.Use((context, next) => {
                 var path = context.Request.Url.AbsolutePath;
                 var method = context.Request.HttpMethod;
@@ -97,9 +97,7 @@ namespace Owin {
                 var returnType = target.ReturnType;
                 result = returnType.IsGenericType && returnType.GetGenericTypeDefinition() == typeof(Task<>) ? returnType.GetProperty("Result").GetValue(task) : null;
             }
-            var writer = new StringWriter();
-            serializer.Serialize(writer, result);
-            var bytes = Encoding.UTF8.GetBytes(writer.ToString());
+            var bytes = Encoding.UTF8.GetBytes(Connections.Serialize(result));
             context.Response.ContentType = "application/json; charset=utf-8";
             context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);

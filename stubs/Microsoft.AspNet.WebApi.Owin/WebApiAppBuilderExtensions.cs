@@ -18,7 +18,8 @@ namespace Owin {
         /// </summary>
         public static IAppBuilder UseWebApi(this IAppBuilder app, HttpConfiguration config) {
             var invoker = new HttpMessageInvoker(new HttpServer(config), false);
-            var basePath = app.Properties.TryGetValue("host.BasePath", out var value) && value is string path && path.Length > 0 ? Uri.UnescapeDataString(path) : "/";
+            var path = (string)app.Properties["host.BasePath"];
+            var basePath = path.Length > 0 ? Uri.UnescapeDataString(path) : "/";
             return app.Use(async (context, next) => {
                 var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
                 if (context.Request.HasEntityBody) {

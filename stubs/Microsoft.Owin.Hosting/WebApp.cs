@@ -36,7 +36,7 @@ namespace Microsoft.Owin.Hosting {
                 ExceptionDispatchInfo.Capture(e is TargetInvocationException && e.InnerException != null ? e.InnerException : e).Throw();
             }
             Task.Run(() => Listen(listener, app));
-            return new Host(listener);
+            return listener;
         }
 
         // Accepts requests until the listener stops and serves each one on its own task.
@@ -66,25 +66,6 @@ namespace Microsoft.Owin.Hosting {
                 try { context.Response.StatusCode = 500; } catch (Exception) { }
             }
             try { context.Response.Close(); } catch (Exception) { }
-        }
-
-        /// <summary>
-        /// Stops the listener when disposed.
-        /// </summary>
-        private sealed class Host : IDisposable {
-            private readonly HttpListener _listener;
-
-            /// <summary>
-            /// Creates a host for a started listener.
-            /// </summary>
-            internal Host(HttpListener listener) {
-                _listener = listener;
-            }
-
-            /// <inheritdoc />
-            public void Dispose() {
-                _listener.Close();
-            }
         }
     }
 }

@@ -56,8 +56,7 @@ namespace Nancy {
         /// Reads <paramref name="request"/>: query, cookies and a URL-encoded form body.
         /// </summary>
         internal Request(HttpListenerRequest request, string basePath) {
-            Method = request.HttpMethod;
-            Url = new Url { SiteBase = request.Url.GetLeftPart(UriPartial.Authority), BasePath = basePath, Path = request.Url.AbsolutePath };
+            Url = new Url { SiteBase = request.Url.GetLeftPart(UriPartial.Authority), BasePath = basePath };
             Query = Parse(request.Url.Query.TrimStart('?'));
             foreach (var cookie in (request.Headers["Cookie"] ?? "").Split(';')) {
                 var pair = cookie.Split(new[] { '=' }, 2);
@@ -69,11 +68,6 @@ namespace Nancy {
             }
             Form = Parse(form);
         }
-
-        /// <summary>
-        /// The HTTP method.
-        /// </summary>
-        public string Method { get; }
 
         /// <summary>
         /// The request URL's parts.
@@ -121,11 +115,6 @@ namespace Nancy {
         /// The application's path without trailing slash, e.g. <c>/myhost</c>; empty at the root.
         /// </summary>
         public string BasePath { get; set; }
-
-        /// <summary>
-        /// The full request path.
-        /// </summary>
-        public string Path { get; set; }
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace Nancy {
         /// <summary>
         /// The path the routes are relative to.
         /// </summary>
-        public string ModulePath { get; }
+        internal string ModulePath { get; }
 
         /// <summary>
         /// GET routes.

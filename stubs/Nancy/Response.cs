@@ -9,12 +9,8 @@ namespace Nancy {
     public enum HttpStatusCode {
         /// <summary>200</summary>
         OK = 200,
-        /// <summary>301</summary>
-        MovedPermanently = 301,
         /// <summary>303</summary>
         SeeOther = 303,
-        /// <summary>307</summary>
-        TemporaryRedirect = 307,
         /// <summary>403</summary>
         Forbidden = 403,
         /// <summary>404</summary>
@@ -93,10 +89,6 @@ namespace Nancy.Responses {
         /// The kind of redirect.
         /// </summary>
         public enum RedirectType {
-            /// <summary>301</summary>
-            Permanent,
-            /// <summary>307</summary>
-            Temporary,
             /// <summary>303: the browser follows with a GET.</summary>
             SeeOther,
         }
@@ -106,8 +98,7 @@ namespace Nancy.Responses {
         /// </summary>
         public RedirectResponse(string location, RedirectType type = RedirectType.SeeOther) {
             Headers["Location"] = location;
-            StatusCode = type == RedirectType.Permanent ? HttpStatusCode.MovedPermanently
-                : type == RedirectType.Temporary ? HttpStatusCode.TemporaryRedirect : HttpStatusCode.SeeOther;
+            StatusCode = HttpStatusCode.SeeOther;
         }
     }
 }

@@ -13,8 +13,7 @@ namespace EvveVex.Tests {
 
         public AppStoreProcess(string packages, string options = "") {
             Port = HostProcess.FreePort();
-            var exe = Path.Combine(Path.GetDirectoryName(HostProcess.ExePath), "..", "..", "..", "..", "stubs", "AppStore", "bin",
-                new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "AppStore.exe");
+            var exe = Path.Combine(HostProcess.BuildOutput(Path.Combine("stubs", "AppStore")), "AppStore.exe");
             _process = new Process {
                 StartInfo = new ProcessStartInfo("mono", $"\"{exe}\" --url {BaseUrl}/ --packages \"{packages}\" {options}") {
                     UseShellExecute = false, RedirectStandardOutput = true

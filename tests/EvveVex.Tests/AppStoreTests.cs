@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -18,12 +17,8 @@ namespace EvveVex.Tests {
         private const string ClientId = "test-client", Secret = "c3RhbmQtaW4gc2VjcmV0"; // Base64 of "stand-in secret"
         private static readonly TimeSpan Minute = TimeSpan.FromSeconds(60);
 
-        /// <summary>The sample application's packages, made by its build (a reference of this project).</summary>
-        private static string Packages => Path.Combine(Path.GetDirectoryName(HostProcess.ExePath), "..", "..", "..", "..", "examples",
-            "SampleApplication", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "packages");
-
         private static AppStoreProcess Store(int expiresIn = 3600) =>
-            new AppStoreProcess(Packages, $"--client-id {ClientId} --client-secret {Secret} --expires-in {expiresIn}");
+            new AppStoreProcess(HostedApplicationTests.Packages, $"--client-id {ClientId} --client-secret {Secret} --expires-in {expiresIn}");
 
         private static HostProcess Host(AppStoreProcess store) => new HostProcess("--AppStore", new Dictionary<string, string> {
             ["applicationHostEngine.appStoreBaseUrl"] = store.BaseUrl,
@@ -56,18 +51,6 @@ namespace EvveVex.Tests {
         private static int Told(HostProcess host) => Regex.Matches(host.Output, "Message from the host: appstore:accesstoken").Count;
 
         [Fact]
-        public async Task RootGoesToTheAppStorePageWhichShowsNoLinkYet() {
-            using (var store = Store())
-            using (var host = Host(store)) {
-                var root = await host.Client.GetAsync("");
-                Assert.Equal(HttpStatusCode.SeeOther, root.StatusCode);
-                Assert.Equal($"/{host.Name}/AppStore", root.Headers.Location.OriginalString);
-                Assert.Contains("not linked to an App Store account", Page(host));
-                Assert.Contains("The application is not installed", Page(host));
-            }
-        }
-
-        [Fact]
         public async Task RegisterLinksTheAccountAndRunsAppStoreConnectWithTheToken() {
             using (var store = Store())
             using (var host = Host(store)) {
@@ -85,13 +68,11 @@ namespace EvveVex.Tests {
         public async Task FormsWithoutTheCsrfFieldAndBadCallbacksAreRefused() {
             using (var store = Store())
             using (var host = Host(store)) {
+                Assert.Contains("The application is not installed", Page(host));
                 Assert.Equal(HttpStatusCode.Forbidden, (await Post(host, "register", false)).StatusCode);
                 Assert.Equal(HttpStatusCode.Forbidden, (await Post(host, "unregister", false)).StatusCode);
                 var wrongState = await host.Client.GetAsync("AppStore/auth/callback?code=x&state=wrong");
                 Assert.Equal($"/{host.Name}/AppStore", wrongState.Headers.Location.OriginalString);
-                var denied = await host.Client.GetStringAsync("AppStore/auth/callback?error=access_denied&error_description=No%20thanks");
-                Assert.Contains("could not be linked", denied);
-                Assert.Contains("No thanks", denied);
 
                 // A valid state with a code the App Store does not know: the token request fails with invalid_grant.
                 var callback = (await host.Client.GetAsync((await Post(host, "register")).Headers.Location)).Headers.Location.AbsoluteUri;

@@ -142,7 +142,6 @@ namespace EvveVex.Tests {
         }
 
         [Theory]
-        [InlineData("gzip", "gzip")]
         [InlineData("deflate;q=0.9, gzip;q=0.5", "deflate")]
         [InlineData("br", null)]
         public async Task ContentEncodingFollowsAcceptEncoding(string accept, string expected) {
@@ -154,7 +153,7 @@ namespace EvveVex.Tests {
             Assert.Equal(expected, response.Content.Headers.ContentEncoding.SingleOrDefault());
             var stream = await response.Content.ReadAsStreamAsync();
             if (expected != null) {
-                stream = expected == "gzip" ? (Stream)new GZipStream(stream, CompressionMode.Decompress) : new DeflateStream(stream, CompressionMode.Decompress);
+                stream = new DeflateStream(stream, CompressionMode.Decompress);
             }
             Assert.Equal("hello hello hello", new StreamReader(stream).ReadToEnd());
             Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);

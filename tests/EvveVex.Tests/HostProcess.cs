@@ -53,15 +53,16 @@ namespace EvveVex.Tests {
         }
 
         /// <summary>The built program, beside this test project in the same configuration.</summary>
-        public static string ExePath {
-            get {
-                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                var configuration = dir.Parent.Name;
-                while (!File.Exists(Path.Combine(dir.FullName, "EvveVex.sln"))) {
-                    dir = dir.Parent;
-                }
-                return Path.Combine(dir.FullName, "003_EvveVexApplicationHost", "bin", configuration, "net48", "EvveVex.ApplicationHost.exe");
+        public static string ExePath => Path.Combine(BuildOutput("003_EvveVexApplicationHost"), "EvveVex.ApplicationHost.exe");
+
+        /// <summary>The build output (bin/&lt;configuration&gt;/net48) of the repository's <paramref name="projectFolder"/>, in this test project's configuration.</summary>
+        internal static string BuildOutput(string projectFolder) {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var configuration = dir.Parent.Name;
+            while (!File.Exists(Path.Combine(dir.FullName, "EvveVex.sln"))) {
+                dir = dir.Parent;
             }
+            return Path.Combine(dir.FullName, projectFolder, "bin", configuration, "net48");
         }
 
         public int Port { get; }

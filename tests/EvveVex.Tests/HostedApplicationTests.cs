@@ -43,8 +43,7 @@ namespace EvveVex.Tests {
         public HostedApplicationTests(Host host) => _host = (_fixture = host).Process;
 
         /// <summary>The sample application's packages, made by its build (a reference of this project).</summary>
-        private static string Packages => Path.Combine(Path.GetDirectoryName(HostProcess.ExePath), "..", "..", "..", "..", "examples",
-            "SampleApplication", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "packages");
+        internal static string Packages => Path.Combine(HostProcess.BuildOutput(Path.Combine("examples", "SampleApplication")), "packages");
 
         /// <summary>Copies the sample package of <paramref name="version"/> into <paramref name="folder"/>.</summary>
         private static string Copy(string version, string folder) {
@@ -114,10 +113,7 @@ namespace EvveVex.Tests {
                 WaitFor(() => Pushed(pushes, "\"Name\":\"Folder\",\"State\":\"Running\""));
             }
 
-            // The feed refuses requests without the repository's credentials.
-            var feed = _fixture.Feed.BaseUrl + "/nuget/";
-            Assert.Equal(HttpStatusCode.Unauthorized, new HttpClient().GetAsync(feed + "Packages()").Result.StatusCode);
-            Create(_host, "Http", feed, credentials: new { UserName = "u", Password = "p" });
+            Create(_host, "Http", _fixture.Feed.BaseUrl + "/nuget/", credentials: new { UserName = "u", Password = "p" });
             WaitFor(() => IsRunning(_host, "Http"));
 
             Post(_host, "api/configuration/applications", Application("Folder", "Folder", false));

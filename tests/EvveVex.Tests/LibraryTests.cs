@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Security.Cryptography;
@@ -57,10 +56,7 @@ namespace EvveVex.Tests {
     public class HttpLibraryTests {
         // Serves "ok" on a free loopback port and records each request path.
         private static HttpListener Serve(List<string> seen, out string url) {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            url = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            url = $"http://127.0.0.1:{HostProcess.FreePort()}/";
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();

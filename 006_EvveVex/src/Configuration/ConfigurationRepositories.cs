@@ -20,64 +20,46 @@ namespace EvveVex.Configuration {
     public interface IEventSinkRepository { }
 
     /// <summary>
-    /// A repository kept in a <see cref="SharedConfiguration"/>.
-    /// </summary>
-    public abstract class ConfigurationRepository {
-
-        /// <summary>
-        /// Creates a repository kept in <paramref name="configuration"/>.
-        /// </summary>
-        protected ConfigurationRepository(SharedConfiguration configuration) {
-            Configuration = configuration;
-        }
-
-        /// <summary>
-        /// Gets the configuration the repository is kept in.
-        /// </summary>
-        protected SharedConfiguration Configuration { get; }
-    }
-
-    /// <summary>
     /// The web hosts of a <see cref="SharedConfiguration"/>.
     /// </summary>
-    public class ConfigurationWebHostRepository : ConfigurationRepository, IWebHostRepository {
+    public class ConfigurationWebHostRepository : IWebHostRepository {
 
         /// <summary>
         /// Creates the repository for <paramref name="configuration"/>.
         /// </summary>
-        public ConfigurationWebHostRepository(SharedConfiguration configuration) : base(configuration) { }
+        public ConfigurationWebHostRepository(SharedConfiguration configuration) { }
     }
 
     /// <summary>
     /// The data sources of a <see cref="SharedConfiguration"/>.
     /// </summary>
-    public class ConfigurationDataSourceRepository : ConfigurationRepository, IDataSourceRepository {
+    public class ConfigurationDataSourceRepository : IDataSourceRepository {
 
         /// <summary>
         /// Creates the repository for <paramref name="configuration"/>.
         /// </summary>
-        public ConfigurationDataSourceRepository(SharedConfiguration configuration) : base(configuration) { }
+        public ConfigurationDataSourceRepository(SharedConfiguration configuration) { }
     }
 
     /// <summary>
     /// The event sources of a <see cref="SharedConfiguration"/>.
     /// </summary>
-    public class ConfigurationEventSourceRepository : ConfigurationRepository, IEventSourceRepository {
+    public class ConfigurationEventSourceRepository : IEventSourceRepository {
 
         /// <summary>
         /// Creates the repository for <paramref name="configuration"/>.
         /// </summary>
-        public ConfigurationEventSourceRepository(SharedConfiguration configuration) : base(configuration) { }
+        public ConfigurationEventSourceRepository(SharedConfiguration configuration) { }
     }
 
     /// <summary>
     /// The event sinks of a <see cref="SharedConfiguration"/>.
     /// </summary>
-    public class ConfigurationEventSinkRepository : ConfigurationRepository, IEventSinkRepository {
+    public class ConfigurationEventSinkRepository : IEventSinkRepository {
 
         /// <summary>
         /// Creates the repository for <paramref name="configuration"/>.
         /// </summary>
-        public ConfigurationEventSinkRepository(SharedConfiguration configuration) : base(configuration) { }
+        public ConfigurationEventSinkRepository(SharedConfiguration configuration) { }
     }
 }

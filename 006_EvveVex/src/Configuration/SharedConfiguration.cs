@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using Common.Logging;
 
@@ -11,7 +10,7 @@ namespace EvveVex.Configuration {
     public class SharedConfiguration {
 
         private static readonly ILog Log = LogManager.GetLogger<SharedConfiguration>();
-        private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+        private readonly object _lock = new object();
         private System.Configuration.Configuration _configuration;
         private DateTime _lastWriteTimeUtc;
 
@@ -27,12 +26,8 @@ namespace EvveVex.Configuration {
         /// Runs <paramref name="action"/> under the writer lock, which also holds off reloads.
         /// </summary>
         public void RunWithWriterLock(Action<SharedConfigurationContext> action) {
-            _lock.EnterWriteLock();
-            try {
+            lock (_lock) {
                 action(new SharedConfigurationContext(this, _configuration));
-            }
-            finally {
-                _lock.ExitWriteLock();
             }
         }
 

@@ -11,13 +11,13 @@ namespace EvveVex.DataStream {
     /// </summary>
     public class DataStoreRuleRepository : IRuleRepository {
 
-        private readonly IDataStore _dataStore;
-
         /// <summary>
         /// Creates the repository kept in <paramref name="dataStore"/>.
         /// </summary>
         public DataStoreRuleRepository(IDataStore dataStore) {
-            _dataStore = dataStore ?? throw new ArgumentNullException(nameof(dataStore));
+            if (dataStore == null) {
+                throw new ArgumentNullException(nameof(dataStore));
+            }
         }
     }
 }

@@ -73,15 +73,13 @@ namespace EvveVex.Model {
     /// </summary>
     public class SimpleEventSource {
 
-        private readonly ComponentName _name;
-        private readonly IDependencyResolver _resolver;
-
         /// <summary>
         /// Creates the event source <paramref name="name"/>.
         /// </summary>
         public SimpleEventSource(ComponentName name, IDependencyResolver resolver) {
-            _name = name ?? throw new ArgumentNullException(nameof(name));
-            _resolver = resolver;
+            if (name == null) {
+                throw new ArgumentNullException(nameof(name));
+            }
         }
 
         /// <summary>
