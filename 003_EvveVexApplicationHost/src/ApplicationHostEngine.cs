@@ -460,7 +460,7 @@ namespace EvveVex.ApplicationHost {
       var packageInstallDirectory = packageManager.PathResolver.GetPackageDirectory(package);
       Log.InfoFormat(CultureInfo.InvariantCulture, "[{0}] Copying package files to install directory.", application.Name);
 
-      bool installError = false;
+      Exception installError = null;
       foreach (var fileMap in package.GetFiles().Select(f =>
         new {
           RelativePath = f.Path,
@@ -483,7 +483,7 @@ namespace EvveVex.ApplicationHost {
           packageFile.CopyTo(installTarget.FullName, true);
         }
         catch (Exception e) {
-          installError = true;
+          installError = e;
           Log.Error(String.Format(CultureInfo.InvariantCulture, "[{0}] An error occurred while copying package file {1}.  A rollback will be performed.", application.Name, relativePackageFilePath), e);
           // Copying stops at the first failure; files copied so far remain and the caller's
           // rollback restores the backup.
@@ -491,8 +491,8 @@ namespace EvveVex.ApplicationHost {
         }
       }
 
-      if (installError)
-        throw new ApplicationException(Resources.ApplicationHostEngine_ApplicationInstallError);
+      if (installError != null)
+        throw new ApplicationException(String.Format(CultureInfo.CurrentCulture, Resources.ApplicationHostEngine_ApplicationInstallError, application.Name, installError.Message));
     }
 
 

@@ -51,7 +51,9 @@ namespace EvveVex.Tests {
         [Fact]
         public async Task RepositoriesAreListedCreatedGuardedAndDeleted() {
             var feed = Path.Combine(_host.Folder, "feed");
-            WritePackage(feed, "Demo.Package", "1.2.0");
+            foreach (var version in new[] { "1.1.0", "1.2.0", "1.3.0-beta" }) {
+                WritePackage(feed, "Demo.Package", version);
+            }
             var list = JArray.Parse(await _host.Client.GetStringAsync("api/configuration/repositories"));
             Assert.Contains(list, r => (string) r["Name"] == "Local" && (bool) r["IsReadOnly"]);
 
@@ -59,8 +61,11 @@ namespace EvveVex.Tests {
             Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client.PostAsync("api/configuration/repositories", new StringContent("", Encoding.UTF8, "application/json"))).StatusCode);
             Assert.True((await Post("api/configuration/repositories", new { Name = "Folder", Address = new Uri(feed).AbsoluteUri })).IsSuccessStatusCode);
 
-            var packages = await _host.Client.GetStringAsync("api/configuration/repositories/Folder/packages");
-            Assert.Contains("Demo.Package", packages);
+            // Each package id is listed once, at its latest version: stable unless pre-releases are asked for.
+            var packages = JArray.Parse(await _host.Client.GetStringAsync("api/configuration/repositories/Folder/packages"));
+            Assert.Equal("1.2.0", (string) Assert.Single(packages)["Version"]);
+            packages = JArray.Parse(await _host.Client.GetStringAsync("api/configuration/repositories/Folder/packages?includePreRelease=true"));
+            Assert.Equal("1.3.0-beta", (string) Assert.Single(packages)["Version"]);
             Assert.Contains(">Folder</Name>", await _host.Client.GetStringAsync("api/configuration/repositories/Folder?format=xml"));
 
             Assert.True((await Post("api/configuration/applications", new { Name = "UsesFolder", PackageName = "Demo.Package", PackageVersion = "1.2.0", RepositoryName = "Folder" })).IsSuccessStatusCode);

@@ -161,7 +161,7 @@ namespace EvveVex.Tests {
                 builder.Save(stream);
             }
             Post(_host, "api/configuration/applications/Restarted/restart?update=true");
-            WaitFor(() => _host.Output.Contains("[Restarted] An error occurred while copying package file"));
+            WaitFor(() => _host.Output.Contains($"Application 'Restarted' could not be deployed.  The file '{Path.Combine(folder, "net48", "sub")}' already exists."));
             WaitFor(() => IsRunning(_host, "Restarted"));
             Assert.Equal(config, File.ReadAllText(Path.Combine(folder, "net48", "SampleApplication.dll.config")));
             Assert.Equal("in the way", File.ReadAllText(Path.Combine(folder, "net48", "sub")));

@@ -146,8 +146,8 @@ namespace EvveVex.ApplicationHost.Controllers {
         var repoImpl = PackageManagementUtility.GetPackageRepository(repo, null);
         var query = repoImpl.GetPackages();
         // IsAbsoluteLatestVersion picks the newest version of each package, pre-release included;
-        // IsLatestVersion picks the newest stable one. Either way, each package id yields at most
-        // one entry.
+        // IsLatestVersion picks the newest stable one. A local repository reports every package as
+        // latest, so the results are collapsed to the highest version of each package id.
         if (includePreRelease) {
           query = query.Where(x => x.IsAbsoluteLatestVersion);
         }
@@ -156,7 +156,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         }
         // The first ToArray runs the NuGet query once, so the projection to the host's model works
         // on the fetched results rather than the remote query.
-        return Ok(query.ToArray().Select(x => new ApplicationPackage(repo.Name, x)).ToArray());
+        return Ok(query.ToArray().AsCollapsed().Select(x => new ApplicationPackage(repo.Name, x)).ToArray());
       }
       catch (OperationCanceledException) {
         return this.StatusCode(HttpStatusCode.NoContent);
