@@ -17,7 +17,6 @@ namespace EvveVex {
         };
 
         private readonly object _sync = new object();
-        private bool _disposed;
 
         /// <summary>
         /// Creates a store named <paramref name="name"/> keeping its files under <paramref name="path"/>.
@@ -70,7 +69,6 @@ namespace EvveVex {
         /// <inheritdoc />
         public T GetValue<T>(string @namespace, string key) {
             lock (_sync) {
-                ThrowIfDisposed();
                 var json = Read(@namespace, key);
                 return json == null ? default(T) : JsonConvert.DeserializeObject<T>(json, Settings);
             }
@@ -79,7 +77,6 @@ namespace EvveVex {
         /// <inheritdoc />
         public void SetValue<T>(string @namespace, string key, T value) {
             lock (_sync) {
-                ThrowIfDisposed();
                 Write(@namespace, key, JsonConvert.SerializeObject(value, Formatting.Indented, Settings));
             }
         }
@@ -87,22 +84,12 @@ namespace EvveVex {
         /// <inheritdoc />
         public void RemoveValue(string @namespace, string key) {
             lock (_sync) {
-                ThrowIfDisposed();
                 Write(@namespace, key, null);
-            }
-        }
-
-        private void ThrowIfDisposed() {
-            if (_disposed) {
-                throw new ObjectDisposedException(GetType().Name);
             }
         }
 
         /// <inheritdoc />
         public void Dispose() {
-            lock (_sync) {
-                _disposed = true;
-            }
         }
     }
 }

@@ -56,8 +56,6 @@ namespace EvveVex.Tests {
             Assert.True(File.Exists(Path.Combine(_dir, "Licence", "Key.json")));
             hierarchical.RemoveValue("Licence", "Key");
             Assert.Null(hierarchical.GetValue<string>("Licence", "Key"));
-            hierarchical.Dispose();
-            Assert.Throws<ObjectDisposedException>(() => hierarchical.GetValue<string>("Licence", "Key"));
         }
 
         private string WriteConfig(string name, string body) {

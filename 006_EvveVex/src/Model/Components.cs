@@ -162,13 +162,6 @@ namespace EvveVex.Model {
     public class ComponentInitializationEventArgs : EventArgs {
 
         /// <summary>
-        /// Creates an instance for <paramref name="component"/>.
-        /// </summary>
-        public ComponentInitializationEventArgs(object component) {
-            Component = component;
-        }
-
-        /// <summary>
         /// Gets the initialized component.
         /// </summary>
         public object Component { get; }
