@@ -22,7 +22,6 @@ namespace AppStore {
     private static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
     private static readonly XNamespace D = "http://schemas.microsoft.com/ado/2007/08/dataservices";
     private static readonly XNamespace M = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
-    private static readonly XNamespace Edm = "http://schemas.microsoft.com/ado/2006/04/edm";
 
     /// <summary>
     /// The package properties served, with their types; nuspec elements of the same name fill the strings.
@@ -50,7 +49,7 @@ namespace AppStore {
     }
 
     /// <summary>
-    /// Answers a feed request: service document, $metadata, Packages, FindPackagesById or a package download.
+    /// Answers a feed request: service document, Packages, FindPackagesById or a package download.
     /// </summary>
     public void Handle(HttpListenerRequest request, HttpListenerResponse response) {
       if (_user != null && request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(_user + ":" + _password))) {
@@ -61,7 +60,7 @@ namespace AppStore {
       var segments = request.Url.AbsolutePath.TrimEnd('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
       var last = segments.Last();
       var op = segments.Length >= 3 && segments[segments.Length - 3] == "package" ? "package"
-        : Regex.Match(last, @"^(\$metadata|Packages|FindPackagesById)(\(.*\))?$").Groups[1].Value;
+        : Regex.Match(last, @"^(Packages|FindPackagesById)(\(.*\))?$").Groups[1].Value;
       var rootSegments = op == "package" ? segments.Length - 3 : op == "" ? segments.Length : segments.Length - 1;
       var root = request.Url.GetLeftPart(UriPartial.Authority) + string.Join("/", request.Url.AbsolutePath.Split('/').Take(rootSegments)) + "/";
       if (request.HttpMethod != "GET" && request.HttpMethod != "HEAD") {
@@ -77,9 +76,6 @@ namespace AppStore {
             new XElement(XNamespace.Get("http://www.w3.org/2007/app") + "workspace", new XElement(Atom + "title", "Default"),
               new XElement(XNamespace.Get("http://www.w3.org/2007/app") + "collection", new XAttribute("href", "Packages"),
                 new XElement(Atom + "title", "Packages")))).ToString());
-          return;
-        case "$metadata":
-          Write(response, 200, "application/xml; charset=utf-8", Metadata().ToString());
           return;
         case "package":
           var file = packages.FirstOrDefault(p => Matches(p, segments[segments.Length - 2], segments[segments.Length - 1]));
@@ -103,48 +99,25 @@ namespace AppStore {
         Write(response, 200, "application/atom+xml; type=entry; charset=utf-8", Entry(entry, root, true).ToString());
         return;
       }
-      if (last != "Packages" && last != "Packages()" && last != "FindPackagesById()") {
-        Console.WriteLine("Unknown feed request: " + request.Url);
+      if (last != "Packages()" && last != "FindPackagesById()") {
         Write(response, 404, "text/plain", "Not found.");
         return;
       }
-      IEnumerable<Dictionary<string, object>> result = packages;
+      // NuGet.Core filters on one of the latest-version flags and orders by version, newest first.
       var query = request.QueryString;
-      foreach (var name in query.AllKeys.Where(k => k != null && k != "$filter" && k != "$orderby" && k != "$skip" && k != "$top" && k != "id")) {
-        Console.WriteLine("Query option ignored: " + name + "=" + query[name]);
+      var filter = query["$filter"];
+      if (filter != null && filter != "IsLatestVersion" && filter != "IsAbsoluteLatestVersion" || query["$orderby"] != null && query["$orderby"] != "Version desc") {
+        Write(response, 400, "text/plain", "Unsupported query: " + request.Url.Query);
+        return;
       }
+      IEnumerable<Dictionary<string, object>> result = packages.Where(p => filter == null || (bool) p[filter]);
       if (op == "FindPackagesById") {
         var id = Regex.Match(query["id"] ?? "", "^'(.*)'$").Groups[1].Value.Replace("''", "'");
         result = result.Where(p => string.Equals((string) p["Id"], id, StringComparison.OrdinalIgnoreCase));
       }
-      try {
-        if (query["$filter"] != null) {
-          var tokens = Regex.Matches(query["$filter"], @"'(?:[^']|'')*'|[(),]|[^\s(),]+").Cast<Match>().Select(m => m.Value).ToList();
-          result = result.Where(p => {
-            var position = 0;
-            var value = Logical(tokens, ref position, p);
-            return position == tokens.Count ? Equals(value, true) : throw new NotSupportedException("Unexpected " + tokens[position]);
-          }).ToList();
-        }
-      }
-      catch (Exception e) when (e is NotSupportedException || e is ArgumentException || e is InvalidCastException) {
-        Console.WriteLine("Unsupported $filter " + query["$filter"] + ": " + e.Message);
-        Write(response, 400, "text/plain", "Unsupported $filter: " + e.Message);
-        return;
-      }
       if (query["$orderby"] != null) {
-        IOrderedEnumerable<Dictionary<string, object>> ordered = null;
-        foreach (var clause in query["$orderby"].Split(',')) {
-          var parts = clause.Trim().Split(' ');
-          var desc = parts.Length > 1 && parts[1] == "desc";
-          Func<Dictionary<string, object>, object> by = p => p.TryGetValue(parts[0], out var v) ? v : null;
-          var comparer = (parts[0] == "Version" || parts[0] == "NormalizedVersion") ? Comparer<object>.Create((a, b) => CompareVersions((string) a, (string) b)) : Comparer<object>.Create(CompareValues);
-          ordered = ordered == null ? (desc ? result.OrderByDescending(by, comparer) : result.OrderBy(by, comparer))
-            : (desc ? ordered.ThenByDescending(by, comparer) : ordered.ThenBy(by, comparer));
-        }
-        result = ordered;
+        result = result.OrderByDescending(p => (string) p["Version"], Comparer<string>.Create(CompareVersions));
       }
-      result = result.Skip(int.Parse(query["$skip"] ?? "0", CultureInfo.InvariantCulture));
       if (query["$top"] != null) {
         result = result.Take(int.Parse(query["$top"], CultureInfo.InvariantCulture));
       }
@@ -255,64 +228,6 @@ namespace AppStore {
     }
 
     /// <summary>
-    /// Orders property values: strings ignoring case, other values by their own order, nulls first.
-    /// </summary>
-    private static int CompareValues(object a, object b) {
-      return a is string s && b is string t ? string.Compare(s, t, StringComparison.OrdinalIgnoreCase) : Comparer<object>.Default.Compare(a, b);
-    }
-
-    /// <summary>
-    /// Evaluates a $filter (the grammar NuGet.Core sends: or, and, not, eq/ne/gt/ge/lt/le, tolower/toupper, parentheses).
-    /// </summary>
-    private static object Logical(List<string> tokens, ref int i, Dictionary<string, object> p, string op = "or") {
-      var value = op == "or" ? Logical(tokens, ref i, p, "and") : Comparison(tokens, ref i, p);
-      while (i < tokens.Count && tokens[i] == op) {
-        i++;
-        var right = op == "or" ? Logical(tokens, ref i, p, "and") : Comparison(tokens, ref i, p);
-        value = op == "or" ? (bool) value || (bool) right : (bool) value && (bool) right;
-      }
-      return value;
-    }
-
-    private static object Comparison(List<string> tokens, ref int i, Dictionary<string, object> p) {
-      var left = Operand(tokens, ref i, p);
-      if (i < tokens.Count && Regex.IsMatch(tokens[i], "^(eq|ne|gt|ge|lt|le)$")) {
-        var op = tokens[i++];
-        var right = Operand(tokens, ref i, p);
-        var c = left is string a && right is string b && (op == "eq" || op == "ne") ? string.CompareOrdinal(a, b) : Comparer<object>.Default.Compare(left, right);
-        return op == "eq" ? c == 0 : op == "ne" ? c != 0 : op == "gt" ? c > 0 : op == "ge" ? c >= 0 : op == "lt" ? c < 0 : c <= 0;
-      }
-      return left;
-    }
-
-    private static object Operand(List<string> tokens, ref int i, Dictionary<string, object> p) {
-      var token = tokens[i++];
-      if (token == "not") {
-        return !(bool) Operand(tokens, ref i, p);
-      }
-      if (token == "(" || token == "tolower" || token == "toupper") {
-        if (token != "(" && tokens[i++] != "(") {
-          throw new NotSupportedException("Expected ( after " + token);
-        }
-        var value = Logical(tokens, ref i, p);
-        if (tokens[i++] != ")") {
-          throw new NotSupportedException("Expected )");
-        }
-        return token == "tolower" ? ((string) value)?.ToLowerInvariant() : token == "toupper" ? ((string) value)?.ToUpperInvariant() : value;
-      }
-      if (token.StartsWith("'")) {
-        return token.Substring(1, token.Length - 2).Replace("''", "'");
-      }
-      if (token == "true" || token == "false") {
-        return token == "true";
-      }
-      if (p.TryGetValue(token, out var property) && token != "Path") {
-        return property;
-      }
-      return long.TryParse(token, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : throw new NotSupportedException("Unknown term " + token);
-    }
-
-    /// <summary>
     /// One package as an Atom entry, its download link as the content source.
     /// </summary>
     private static XElement Entry(Dictionary<string, object> p, string root, bool standalone) {
@@ -340,25 +255,6 @@ namespace AppStore {
     /// </summary>
     private static string EdmType(Type type) {
       return type == typeof(bool) ? "Edm.Boolean" : type == typeof(int) ? "Edm.Int32" : type == typeof(long) ? "Edm.Int64" : type == typeof(DateTime) ? "Edm.DateTime" : "Edm.String";
-    }
-
-    /// <summary>
-    /// The $metadata document: the package entity type, the Packages set and the FindPackagesById function.
-    /// </summary>
-    private static XElement Metadata() {
-      XNamespace edmx = "http://schemas.microsoft.com/ado/2007/06/edmx";
-      return new XElement(edmx + "Edmx", new XAttribute("Version", "1.0"), new XAttribute(XNamespace.Xmlns + "edmx", edmx),
-        new XElement(edmx + "DataServices", new XAttribute(XNamespace.Xmlns + "m", M), new XAttribute(M + "DataServiceVersion", "2.0"),
-          new XElement(Edm + "Schema", new XAttribute("Namespace", "NuGetGallery"),
-            new XElement(Edm + "EntityType", new XAttribute("Name", "V2FeedPackage"), new XAttribute(M + "HasStream", "true"),
-              new XElement(Edm + "Key", new XElement(Edm + "PropertyRef", new XAttribute("Name", "Id")), new XElement(Edm + "PropertyRef", new XAttribute("Name", "Version"))),
-              Schema.Select(s => new XElement(Edm + "Property", new XAttribute("Name", s.Name), new XAttribute("Type", EdmType(s.Type)),
-                new XAttribute("Nullable", s.Type == typeof(string) && s.Name != "Id" && s.Name != "Version" ? "true" : "false")))),
-            new XElement(Edm + "EntityContainer", new XAttribute("Name", "FeedContext"), new XAttribute(M + "IsDefaultEntityContainer", "true"),
-              new XElement(Edm + "EntitySet", new XAttribute("Name", "Packages"), new XAttribute("EntityType", "NuGetGallery.V2FeedPackage")),
-              new XElement(Edm + "FunctionImport", new XAttribute("Name", "FindPackagesById"), new XAttribute("ReturnType", "Collection(NuGetGallery.V2FeedPackage)"),
-                new XAttribute("EntitySet", "Packages"), new XAttribute(M + "HttpMethod", "GET"),
-                new XElement(Edm + "Parameter", new XAttribute("Name", "id"), new XAttribute("Type", "Edm.String")))))));
     }
   }
 }

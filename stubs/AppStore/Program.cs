@@ -23,11 +23,10 @@ namespace AppStore {
     /// </summary>
     private class Grant {
       public string RedirectUri;
-      public string Scope;
       public DateTime UtcExpiry;
     }
 
-    private static string s_clientId, s_clientSecret, s_userId = "appstore-user", s_firstName = "App", s_lastName = "Store User";
+    private static string s_clientId, s_clientSecret;
     private static int s_expiresIn = 3600;
     private static readonly ConcurrentDictionary<string, Grant> s_codes = new ConcurrentDictionary<string, Grant>();
     private static readonly ConcurrentDictionary<string, Grant> s_refreshTokens = new ConcurrentDictionary<string, Grant>();
@@ -46,9 +45,6 @@ namespace AppStore {
         { "client-secret=", "The OAuth client secret (Base64).", v => s_clientSecret = v },
         { "user=", "The user name the feed requires (basic authentication).", v => user = v },
         { "password=", "The password the feed requires.", v => password = v },
-        { "user-id=", "The ApplicationUserId of the signed-in user.", v => s_userId = v },
-        { "first-name=", "The first name of the signed-in user.", v => s_firstName = v },
-        { "last-name=", "The last name of the signed-in user.", v => s_lastName = v },
         { "expires-in=", "Access token lifetime in seconds.", v => s_expiresIn = int.Parse(v) },
       };
       try {
@@ -120,7 +116,7 @@ namespace AppStore {
       }
       else {
         var code = NewToken();
-        s_codes[code] = new Grant { RedirectUri = redirectUri, Scope = q["scope"], UtcExpiry = DateTime.UtcNow.AddMinutes(5) };
+        s_codes[code] = new Grant { RedirectUri = redirectUri, UtcExpiry = DateTime.UtcNow.AddMinutes(5) };
         query = "code=" + Uri.EscapeDataString(code);
       }
       if (q["state"] != null) {
@@ -138,14 +134,7 @@ namespace AppStore {
         body = reader.ReadToEnd();
       }
       var form = HttpUtility.ParseQueryString(body);
-      string clientId = form["client_id"], clientSecret = form["client_secret"];
-      var auth = request.Headers["Authorization"];
-      if (auth != null && auth.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) {
-        var pair = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6).Trim())).Split(new[] { ':' }, 2);
-        clientId = Uri.UnescapeDataString(pair[0]);
-        clientSecret = pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : null;
-      }
-      if (clientId != s_clientId || clientSecret != s_clientSecret) {
+      if (form["client_id"] != s_clientId || form["client_secret"] != s_clientSecret) {
         WriteJson(response, 401, new JObject { ["error"] = "invalid_client" });
         return;
       }
@@ -168,12 +157,9 @@ namespace AppStore {
           return;
       }
       string accessToken = NewToken(), refreshToken = NewToken();
-      s_accessTokens[accessToken] = new Grant { Scope = grant.Scope, UtcExpiry = DateTime.UtcNow.AddSeconds(s_expiresIn) };
-      s_refreshTokens[refreshToken] = new Grant { Scope = grant.Scope };
-      WriteJson(response, 200, new JObject {
-        ["access_token"] = accessToken, ["token_type"] = "Bearer", ["expires_in"] = s_expiresIn,
-        ["refresh_token"] = refreshToken, ["scope"] = grant.Scope
-      });
+      s_accessTokens[accessToken] = new Grant { UtcExpiry = DateTime.UtcNow.AddSeconds(s_expiresIn) };
+      s_refreshTokens[refreshToken] = new Grant();
+      WriteJson(response, 200, new JObject { ["access_token"] = accessToken, ["expires_in"] = s_expiresIn, ["refresh_token"] = refreshToken });
     }
 
     /// <summary>
@@ -187,7 +173,7 @@ namespace AppStore {
         WriteJson(response, 401, new JObject { ["error"] = "invalid_token" });
         return;
       }
-      WriteJson(response, 200, new JObject { ["ApplicationUserId"] = s_userId, ["FirstName"] = s_firstName, ["LastName"] = s_lastName });
+      WriteJson(response, 200, new JObject { ["ApplicationUserId"] = "appstore-user", ["FirstName"] = "App", ["LastName"] = "Store User" });
     }
 
     /// <summary>

@@ -25,7 +25,6 @@ namespace Microsoft.Owin.Hosting {
             var app = new AppBuilder();
             app.Properties["System.Net.HttpListener"] = listener;
             app.Properties["host.BasePath"] = uri.AbsolutePath.TrimEnd('/');
-            app.Properties["host.SiteBase"] = uri.GetLeftPart(UriPartial.Authority);
             try {
                 var startup = Activator.CreateInstance(typeof(T), nonPublic: true);
                 typeof(T).GetMethod("Configuration", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(IAppBuilder) }, null)

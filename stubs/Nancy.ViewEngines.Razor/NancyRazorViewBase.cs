@@ -67,11 +67,6 @@ namespace Nancy.ViewEngines.Razor {
         public NonEncodedHtmlString RenderBody() => new NonEncodedHtmlString(_body);
 
         /// <summary>
-        /// Resolves <c>~/</c> URLs in attributes.
-        /// </summary>
-        public string ResolveUrl(string url) => Context.ResolveUrl(url);
-
-        /// <summary>
         /// Writes a value, HTML-encoded.
         /// </summary>
         public void Write(object value) => _output.Append(Encode(value));
@@ -82,22 +77,12 @@ namespace Nancy.ViewEngines.Razor {
         public void WriteLiteral(object value) => _output.Append(value);
 
         /// <summary>
-        /// Writes an attribute; one null or false value leaves it out, one true value writes the attribute's name as value.
+        /// Writes an attribute whose value is one code value, HTML-encoded; a null value leaves it out.
         /// </summary>
         public void WriteAttribute(string name, Tuple<string, int> prefix, Tuple<string, int> suffix, params AttributeValue[] values) {
-            if (values.Length == 1 && IsNull(values[0].Value)) return;
-            _output.Append(prefix.Item1);
-            if (values.Length == 1 && values[0].Value is bool) _output.Append(name);
-            else {
-                foreach (var value in values) {
-                    if (IsNull(value.Value)) continue;
-                    _output.Append(value.Prefix.Item1).Append(value.Literal ? value.Value : Encode(value.Value));
-                }
-            }
-            _output.Append(suffix.Item1);
+            if (values[0].Value == null) return;
+            _output.Append(prefix.Item1).Append(values[0].Prefix.Item1).Append(Encode(values[0].Value)).Append(suffix.Item1);
         }
-
-        private static bool IsNull(object value) => value == null || value is DynamicDictionary.UnsetValue || false.Equals(value);
 
         private static string Encode(object value) =>
             value is NonEncodedHtmlString html ? html.ToString() : WebUtility.HtmlEncode(Convert.ToString(value, CultureInfo.CurrentCulture));
@@ -118,21 +103,10 @@ namespace Nancy.ViewEngines.Razor {
         public object Value { get; private set; }
 
         /// <summary>
-        /// Whether the value is markup from the view (not encoded).
-        /// </summary>
-        public bool Literal { get; private set; }
-
-        /// <summary>
         /// A code value.
         /// </summary>
         public static implicit operator AttributeValue(Tuple<Tuple<string, int>, Tuple<object, int>, bool> value) =>
-            new AttributeValue { Prefix = value.Item1, Value = value.Item2.Item1, Literal = value.Item3 };
-
-        /// <summary>
-        /// A literal value.
-        /// </summary>
-        public static implicit operator AttributeValue(Tuple<Tuple<string, int>, Tuple<string, int>, bool> value) =>
-            new AttributeValue { Prefix = value.Item1, Value = value.Item2.Item1, Literal = value.Item3 };
+            new AttributeValue { Prefix = value.Item1, Value = value.Item2.Item1 };
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ namespace Nancy.ViewEngines.Razor {
                 DefaultBaseClass = typeof(NancyRazorViewBase).FullName,
                 DefaultNamespace = "RazorViews",
                 DefaultClassName = "RazorView",
-                GeneratedClassContext = new GeneratedClassContext("Execute", "Write", "WriteLiteral") { ResolveUrlMethodName = "ResolveUrl" },
+                GeneratedClassContext = new GeneratedClassContext("Execute", "Write", "WriteLiteral"),
             };
             foreach (var name in _configuration.GetDefaultNamespaces().Append(modelNamespace).Where(name => name != null)) host.NamespaceImports.Add(name);
             GeneratorResults code;

@@ -25,7 +25,7 @@ namespace Nancy {
         public Request Request { get; }
 
         /// <summary>
-        /// Values for the views; an unset member reads as false/null.
+        /// Values for the views; an unset member reads as null.
         /// </summary>
         public dynamic ViewBag { get; } = new DynamicDictionary();
 
@@ -118,7 +118,7 @@ namespace Nancy {
     }
 
     /// <summary>
-    /// Case-insensitive dynamic bag of values; an unset member reads as <see cref="UnsetValue"/>.
+    /// Case-insensitive dynamic bag of values; an unset member reads as null.
     /// </summary>
     public class DynamicDictionary : DynamicObject {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -133,7 +133,7 @@ namespace Nancy {
 
         /// <inheritdoc />
         public override bool TryGetMember(GetMemberBinder binder, out object result) {
-            if (!_values.TryGetValue(binder.Name, out result)) result = UnsetValue.Instance;
+            _values.TryGetValue(binder.Name, out result);
             return true;
         }
 
@@ -141,53 +141,6 @@ namespace Nancy {
         public override bool TrySetMember(SetMemberBinder binder, object value) {
             _values[binder.Name] = value;
             return true;
-        }
-
-        /// <summary>
-        /// The value of an unset member: false in a test, null when converted or compared with null, empty when written.
-        /// </summary>
-        public sealed class UnsetValue : DynamicObject {
-            /// <summary>
-            /// The one instance.
-            /// </summary>
-            public static readonly UnsetValue Instance = new UnsetValue();
-
-            private UnsetValue() { }
-
-            /// <summary>
-            /// Converts to null (for method arguments of type string).
-            /// </summary>
-            public static implicit operator string(UnsetValue value) => null;
-
-            /// <summary>
-            /// Converts to false.
-            /// </summary>
-            public static implicit operator bool(UnsetValue value) => false;
-
-            /// <inheritdoc />
-            public override bool TryConvert(ConvertBinder binder, out object result) {
-                result = binder.Type.IsValueType ? Activator.CreateInstance(binder.Type) : null;
-                return true;
-            }
-
-            /// <summary>
-            /// Equal to null and to itself only.
-            /// </summary>
-            public static bool operator ==(UnsetValue value, object other) => other == null || other is UnsetValue;
-
-            /// <summary>
-            /// Not equal to anything but null and itself.
-            /// </summary>
-            public static bool operator !=(UnsetValue value, object other) => !(value == other);
-
-            /// <inheritdoc />
-            public override bool Equals(object obj) => this == obj;
-
-            /// <inheritdoc />
-            public override int GetHashCode() => 0;
-
-            /// <inheritdoc />
-            public override string ToString() => "";
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Owin {
     /// </summary>
     public interface IAppBuilder {
         /// <summary>
-        /// Host values shared with the middleware ("System.Net.HttpListener", "host.BasePath", "host.SiteBase").
+        /// Host values shared with the middleware ("System.Net.HttpListener", "host.BasePath").
         /// </summary>
         IDictionary<string, object> Properties { get; }
 
@@ -39,14 +39,8 @@ namespace Owin {
         }
 
         /// <summary>
-        /// Runs the chain from middleware <paramref name="index"/>; past the last one the request is answered 404.
+        /// Runs the chain from middleware <paramref name="index"/>; the last one answers every request it gets.
         /// </summary>
-        internal Task Invoke(HttpListenerContext context, int index = 0) {
-            if (index == _middleware.Count) {
-                context.Response.StatusCode = 404;
-                return Task.CompletedTask;
-            }
-            return _middleware[index](context, () => Invoke(context, index + 1));
-        }
+        internal Task Invoke(HttpListenerContext context, int index = 0) => _middleware[index](context, () => Invoke(context, index + 1));
     }
 }
