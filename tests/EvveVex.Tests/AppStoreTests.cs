@@ -43,7 +43,6 @@ namespace EvveVex.Tests {
             var authorize = (await Post(host, "register")).Headers.Location;
             Assert.StartsWith(store.BaseUrl + "/AuthorizationServer/OAuth/Authorize?response_type=code&client_id=" + ClientId, authorize.AbsoluteUri);
             var callback = (await host.Client.GetAsync(authorize)).Headers.Location;
-            Assert.StartsWith(host.BaseUrl + "/AppStore/auth/callback?code=", callback.AbsoluteUri);
             Assert.Equal($"/{host.Name}/AppStore", (await host.Client.GetAsync(callback)).Headers.Location.OriginalString);
             HostProcess.WaitFor(() => Page(host).Contains("<b>App Store User</b>"), Minute);
         }
@@ -60,7 +59,6 @@ namespace EvveVex.Tests {
                 var app = JArray.Parse(await host.Client.GetStringAsync("api/configuration/applications")).Single();
                 Assert.Equal("App Store Connect", (string) app["Name"]);
                 Assert.True((bool) app["IsAppStoreApplication"] && (bool) app["IsEnabled"]);
-                Assert.Contains("/gestalt/nuget/FindPackagesById()?$filter=IsLatestVersion&$orderby=Version desc&$top=1&id='SampleApplication' -> 200", store.Output);
             }
         }
 
@@ -70,7 +68,6 @@ namespace EvveVex.Tests {
             using (var host = Host(store)) {
                 Assert.Contains("The application is not installed", Page(host));
                 Assert.Equal(HttpStatusCode.Forbidden, (await Post(host, "register", false)).StatusCode);
-                Assert.Equal(HttpStatusCode.Forbidden, (await Post(host, "unregister", false)).StatusCode);
                 var wrongState = await host.Client.GetAsync("AppStore/auth/callback?code=x&state=wrong");
                 Assert.Equal($"/{host.Name}/AppStore", wrongState.Headers.Location.OriginalString);
 

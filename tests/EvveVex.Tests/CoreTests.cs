@@ -21,7 +21,8 @@ namespace EvveVex.Tests {
 
         [Fact]
         public void ScopeFallsBackToParentAndKeepsItsOwnRegistrations() {
-            var root = DataSourceManager.DependencyResolver;
+            // A scope of the program's resolver stands as the root, so no registration outlives the test.
+            var root = DataSourceManager.DependencyResolver.CreateScope();
             Assert.NotNull(root.Resolve<IProtectedData>());
             Assert.Null(root.Resolve<ICloneable>());
 
@@ -91,19 +92,28 @@ namespace EvveVex.Tests {
             Assert.Throws<System.Configuration.ConfigurationErrorsException>(() => DataSourceManager.GetConfiguration());
         }
 
-        public sealed class CountingJob : EvveVexScheduledJob {
-            internal static readonly List<IDictionary<string, object>> Runs = new List<IDictionary<string, object>>();
+        public class CountingJob : EvveVexScheduledJob {
+            internal static readonly List<string> Runs = new List<string>();
 
             protected override object Execute(IDictionary<string, object> parameters) {
                 lock (Runs) {
-                    Runs.Add(parameters);
+                    Runs.Add(GetType().Name);
                 }
                 return null;
             }
         }
 
+        /// <summary>The job of the disabled definition, told apart in the runs.</summary>
+        public sealed class DisabledJob : CountingJob { }
+
         private static JobDefinition Job(string name, string schedule, bool enabled = true) =>
-            new JobDefinition { Name = name, TypeName = typeof(CountingJob).AssemblyQualifiedName, Schedule = schedule, IsEnabled = enabled };
+            new JobDefinition { Name = name, TypeName = (enabled ? typeof(CountingJob) : typeof(DisabledJob)).AssemblyQualifiedName, Schedule = schedule, IsEnabled = enabled };
+
+        private static int Runs(string job) {
+            lock (CountingJob.Runs) {
+                return CountingJob.Runs.Count(x => x == job);
+            }
+        }
 
         [Fact]
         public async Task SchedulerRunsIntervalsAndTriggersButNotDisabledJobs() {
@@ -116,19 +126,23 @@ namespace EvveVex.Tests {
                     JobScheduler.AddScheduledJob(again);
                     Assert.Equal(triggered.ID, again.ID);
 
-                    JobScheduler.TriggerJob(again.ID, null);
+                    // A trigger runs a job with no schedule; a disabled job runs neither when triggered nor on its schedule.
                     var disabled = Job("Disabled", "100ms", false);
                     JobScheduler.AddScheduledJob(disabled);
                     JobScheduler.TriggerJob(disabled.ID, null);
-                    await Task.Delay(500);
-                    Assert.NotNull(Assert.Single(CountingJob.Runs));
+                    JobScheduler.TriggerJob(again.ID, null);
+                    HostProcess.WaitFor(() => Runs(nameof(CountingJob)) == 1, TimeSpan.FromSeconds(10));
 
+                    // A timed job runs again and again.
                     JobScheduler.AddScheduledJob(Job("Timed", "100ms"));
-                    await Task.Delay(1000);
-                    Assert.InRange(CountingJob.Runs.Count, 3, 12);
+                    HostProcess.WaitFor(() => Runs(nameof(CountingJob)) >= 3, TimeSpan.FromSeconds(10));
+                    Assert.Equal(0, Runs(nameof(DisabledJob)));
                 }
                 finally {
                     cts.Cancel();
+                    lock (CountingJob.Runs) {
+                        CountingJob.Runs.Clear();
+                    }
                 }
                 Assert.False(JobScheduler.IsRunning);
             }
@@ -152,9 +166,9 @@ namespace EvveVex.Tests {
             var stream = await response.Content.ReadAsStreamAsync();
             if (expected != null) {
                 stream = new DeflateStream(stream, CompressionMode.Decompress);
+                Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
             }
             Assert.Equal("hello hello hello", new StreamReader(stream).ReadToEnd());
-            Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace EvveVex.Tests {
@@ -88,6 +89,25 @@ namespace EvveVex.Tests {
 
         private void Signal(string signal) {
             Process.Start("pkill", $"-{signal} -f \"^mono .*--name:{Name} \"").WaitForExit();
+        }
+
+        /// <summary>Collects the status hub's pushes (the lines of its event stream) into <paramref name="pushes"/> until disposed.</summary>
+        public IDisposable Listen(StringBuilder pushes) {
+            var client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+            var reader = new StreamReader(client.GetStreamAsync(BaseUrl + "/signalr/events").Result);
+            Task.Run(() => {
+                try {
+                    for (string line; (line = reader.ReadLine()) != null;) {
+                        lock (pushes) { pushes.AppendLine(line); }
+                    }
+                }
+                catch (Exception) { /* closed */ }
+            });
+            return client;
+        }
+
+        public static bool Pushed(StringBuilder pushes, string text) {
+            lock (pushes) { return pushes.ToString().Contains(text); }
         }
 
         public static void WaitFor(Func<bool> condition, TimeSpan timeout) {

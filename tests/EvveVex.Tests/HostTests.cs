@@ -25,11 +25,13 @@ namespace EvveVex.Tests {
 
         public HostTests(Host host) => _host = host.Process;
 
-        /// <summary>Writes a package with one file under lib/ into <paramref name="folder"/>.</summary>
-        internal static void WritePackage(string folder, string id, string version, string libFile = null) {
+        /// <summary>Writes a package into <paramref name="folder"/> whose <paramref name="files"/> under lib/net48/ are copies of <paramref name="source"/>.</summary>
+        internal static void WritePackage(string folder, string id, string version, string source, params string[] files) {
             var builder = new PackageBuilder { Id = id, Version = SemanticVersion.Parse(version), Description = id };
             builder.Authors.Add("Tests");
-            builder.Files.Add(new PhysicalPackageFile { SourcePath = libFile ?? typeof(HostTests).Assembly.Location, TargetPath = "lib/net48/" + Path.GetFileName(libFile ?? "readme.txt") });
+            foreach (var file in files) {
+                builder.Files.Add(new PhysicalPackageFile { SourcePath = source, TargetPath = "lib/net48/" + file });
+            }
             Directory.CreateDirectory(folder);
             using (var stream = File.Create(Path.Combine(folder, $"{id}.{version}.nupkg"))) {
                 builder.Save(stream);
@@ -52,7 +54,7 @@ namespace EvveVex.Tests {
         public async Task RepositoriesAreListedCreatedGuardedAndDeleted() {
             var feed = Path.Combine(_host.Folder, "feed");
             foreach (var version in new[] { "1.1.0", "1.2.0", "1.3.0-beta" }) {
-                WritePackage(feed, "Demo.Package", version);
+                WritePackage(feed, "Demo.Package", version, typeof(HostTests).Assembly.Location, "readme.txt");
             }
             var list = JArray.Parse(await _host.Client.GetStringAsync("api/configuration/repositories"));
             Assert.Contains(list, r => (string) r["Name"] == "Local" && (bool) r["IsReadOnly"]);
@@ -82,19 +84,10 @@ namespace EvveVex.Tests {
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("api/configuration/applications", new { PackageName = "X", PackageVersion = "1.0.0" })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("api/configuration/applications", new { Name = "Bad", PackageName = "X", PackageVersion = "not-a-version" })).StatusCode);
 
-            using (var events = new System.Net.Http.HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan })
-            using (var stream = await events.GetStreamAsync(_host.BaseUrl + "/signalr/events"))
-            using (var reader = new StreamReader(stream)) {
+            var pushes = new StringBuilder();
+            using (_host.Listen(pushes)) {
                 Assert.True((await Post("api/configuration/applications", new { Name = "Pushed", PackageName = "Missing.Package", PackageVersion = "1.0.0", RepositoryName = "Local", IsEnabled = true })).IsSuccessStatusCode);
-                var methods = new[] { "ApplicationCreated", "ApplicationStatusUpdate" }.ToList();
-                Assert.True(Task.Run(() => {
-                    while (methods.Count > 0) {
-                        var line = reader.ReadLine();
-                        if (line.StartsWith("data: ")) {
-                            methods.Remove((string) JObject.Parse(line.Substring(6))["Method"]);
-                        }
-                    }
-                }).Wait(TimeSpan.FromSeconds(30)), "Pushes not received: " + string.Join(", ", methods));
+                HostProcess.WaitFor(() => HostProcess.Pushed(pushes, "\"Method\":\"ApplicationCreated\"") && HostProcess.Pushed(pushes, "\"Method\":\"ApplicationStatusUpdate\""), TimeSpan.FromSeconds(30));
             }
 
             var request = new HttpRequestMessage(HttpMethod.Get, "api/configuration/applications/pushed");

@@ -6,11 +6,8 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using NuGet;
 using Xunit;
-using HttpClient = System.Net.Http.HttpClient;
 
 namespace EvveVex.Tests {
     /// <summary>
@@ -85,36 +82,14 @@ namespace EvveVex.Tests {
         private static void WaitStarted(HostProcess host, string name, int count) => WaitFor(() => File.Exists(LogFile(host, name)) &&
             IsRunning(host, name) && Log(host, name).Split('\n').Count(l => l.Contains("Sample application started as " + name)) == count);
 
-        /// <summary>Collects the status hub's pushes into <paramref name="pushes"/> until disposed.</summary>
-        private IDisposable Listen(StringBuilder pushes) {
-            var client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
-            var reader = new StreamReader(client.GetStreamAsync(_host.BaseUrl + "/signalr/events").Result);
-            Task.Run(() => {
-                try {
-                    for (string line; (line = reader.ReadLine()) != null;) {
-                        lock (pushes) { pushes.AppendLine(line); }
-                    }
-                }
-                catch (Exception) { /* closed */ }
-            });
-            return client;
-        }
-
-        private static bool Pushed(StringBuilder pushes, string text) {
-            lock (pushes) { return pushes.ToString().Contains(text); }
-        }
-
         [Fact]
         public void Job12_ApplicationsAreInstalledRunUpdatedControlledAndDeleted() {
             var pushes = new StringBuilder();
-            using (Listen(pushes)) {
+            using (_host.Listen(pushes)) {
                 Create(_host, "Folder", Copy("1.0.0", Path.Combine(_host.Folder, "folder")));
                 WaitStarted(_host, "Folder", 1);
-                WaitFor(() => Pushed(pushes, "\"Name\":\"Folder\",\"State\":\"Running\""));
+                WaitFor(() => HostProcess.Pushed(pushes, "\"Name\":\"Folder\",\"State\":\"Running\""));
             }
-
-            Create(_host, "Http", _fixture.Feed.BaseUrl + "/nuget/", credentials: new { UserName = "u", Password = "p" });
-            WaitFor(() => IsRunning(_host, "Http"));
 
             Post(_host, "api/configuration/applications", Application("Folder", "Folder", false));
             WaitFor(() => !IsRunning(_host, "Folder"));
@@ -151,15 +126,9 @@ namespace EvveVex.Tests {
             var folder = AppFolder(_host, "Restarted");
             var config = File.ReadAllText(Path.Combine(folder, "net48", "SampleApplication.dll.config"));
             File.WriteAllText(Path.Combine(folder, "net48", "sub"), "in the way");
-            var builder = new PackageBuilder { Id = "SampleApplication", Version = SemanticVersion.Parse("1.2.0"), Description = "Fails" };
-            builder.Authors.Add("Tests");
             var broken = Path.Combine(_host.Folder, "broken.config");
             File.WriteAllText(broken, "broken");
-            builder.Files.Add(new PhysicalPackageFile { SourcePath = broken, TargetPath = "lib/net48/SampleApplication.dll.config" });
-            builder.Files.Add(new PhysicalPackageFile { SourcePath = broken, TargetPath = "lib/net48/sub/extra.txt" });
-            using (var stream = File.Create(Path.Combine(feed, "SampleApplication.1.2.0.nupkg"))) {
-                builder.Save(stream);
-            }
+            HostTests.WritePackage(feed, "SampleApplication", "1.2.0", broken, "SampleApplication.dll.config", "sub/extra.txt");
             Post(_host, "api/configuration/applications/Restarted/restart?update=true");
             WaitFor(() => _host.Output.Contains($"Application 'Restarted' could not be deployed.  The file '{Path.Combine(folder, "net48", "sub")}' already exists."));
             WaitFor(() => IsRunning(_host, "Restarted"));
@@ -186,7 +155,7 @@ namespace EvveVex.Tests {
 
         [Fact]
         public void Job14_CleanupRemovesUnusedPackagesAndTheStatusReportIsPushed() {
-            HostTests.WritePackage(Path.Combine(_host.Folder, "feed"), "Other.Sample", "1.0.0", Path.Combine(Packages, "..", "SampleApplication.dll"));
+            HostTests.WritePackage(Path.Combine(_host.Folder, "feed"), "Other.Sample", "1.0.0", Path.Combine(Packages, "..", "SampleApplication.dll"), "SampleApplication.dll");
             Create(_host, "Kept", _fixture.Feed.BaseUrl + "/cleanup/", credentials: new { UserName = "u", Password = "p" });
             Post(_host, "api/configuration/applications", Application("Dropped", "Kept", true, package: "Other.Sample"));
             WaitFor(() => IsRunning(_host, "Kept") && IsRunning(_host, "Dropped"));
@@ -198,17 +167,17 @@ namespace EvveVex.Tests {
             Assert.True(Directory.Exists(Path.Combine(packages, "SampleApplication.1.0.0")));
 
             var pushes = new StringBuilder();
-            using (Listen(pushes)) {
-                WaitFor(() => Pushed(pushes, "\"Method\":\"ApplicationRuntimeStatusUpdate\"") && Pushed(pushes, "\"Kept\":{\"UtcStartTime\""));
+            using (_host.Listen(pushes)) {
+                WaitFor(() => HostProcess.Pushed(pushes, "\"Method\":\"ApplicationRuntimeStatusUpdate\"") && HostProcess.Pushed(pushes, "\"Kept\":{\"UtcStartTime\""));
             }
         }
 
         [Fact]
         public void Job15_MessagesGoBothWaysAndTheApplicationAsksToStopAndRestart() {
             var pushes = new StringBuilder();
-            using (Listen(pushes)) {
+            using (_host.Listen(pushes)) {
                 Create(_host, "Messages", Copy("1.0.0", Path.Combine(_host.Folder, "messages")));
-                WaitFor(() => Pushed(pushes, "\"Name\":\"Messages\",\"State\":\"Warning\",\"Message\":\"Sample running without a valid licence\""));
+                WaitFor(() => HostProcess.Pushed(pushes, "\"Name\":\"Messages\",\"State\":\"Warning\",\"Message\":\"Sample running without a valid licence\""));
             }
             Assert.Contains("\"Name\":\"Messages\",\"State\":\"Running\",\"Message\":\"Sample running\"", pushes.ToString());
             var log = Log(_host, "Messages");

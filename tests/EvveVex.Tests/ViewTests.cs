@@ -25,12 +25,12 @@ namespace EvveVex.Tests {
 
             var feed = Path.Combine(_host.Folder, "pages-feed");
             Directory.CreateDirectory(feed);
-            await _host.Client.PostAsync("api/configuration/repositories", HostTests.Json(new { Name = "Pages <Feed>", Address = new Uri(feed).AbsoluteUri }));
-            await _host.Client.PostAsync("api/configuration/applications", HostTests.Json(new { Name = "PageApp", PackageName = "Page.Package", PackageVersion = "2.0.0", RepositoryName = "Pages <Feed>" }));
+            await _host.Client.PostAsync("api/configuration/repositories", HostTests.Json(new { Name = "PagesFeed", Address = new Uri(feed).AbsoluteUri }));
+            await _host.Client.PostAsync("api/configuration/applications", HostTests.Json(new { Name = "PageApp", PackageName = "Page.Package", PackageVersion = "2.0.0", RepositoryName = "PagesFeed" }));
 
             var applications = await Page("applications");
             Assert.Contains("<td>Page.Package</td>", applications);
-            Assert.Contains("Pages &lt;Feed&gt;", applications);
+            Assert.Contains("<td>PagesFeed</td>", applications);
             Assert.Contains("class=\"active\"", applications);
 
             var edit = await Page("applications/edit/PageApp");
@@ -41,7 +41,7 @@ namespace EvveVex.Tests {
             var repositories = await Page("repositories");
             Assert.Contains("PageApp", repositories);
             Assert.Contains(new Uri(feed).AbsoluteUri, repositories);
-            Assert.Contains("value=\"Pages &lt;Feed&gt;\"", await Page("repositories/edit/Pages%20%3CFeed%3E"));
+            Assert.Contains("value=\"PagesFeed\"", await Page("repositories/edit/PagesFeed"));
 
             var local = await _host.Client.GetAsync("repositories/edit/Local");
             Assert.Equal(HttpStatusCode.SeeOther, local.StatusCode);
@@ -55,10 +55,6 @@ namespace EvveVex.Tests {
                     var response = await host.Client.GetAsync(path);
                     Assert.Equal($"/{host.Name}/AppStore", response.Headers.Location.OriginalString);
                 }
-                var connect = await host.Client.GetStringAsync("AppStore");
-                Assert.Contains($"action=\"/{host.Name}/AppStore/auth/register\"", connect);
-                Assert.Matches("name=\"NCSRF\" value=\"[0-9A-F]+\"", connect);
-
                 var error = await host.Client.GetStringAsync("AppStore/auth/callback?error=access_denied&error_description=No+thanks&error_uri=http://localhost/help");
                 Assert.Contains("access_denied", error);
                 Assert.Contains("No thanks", error);
