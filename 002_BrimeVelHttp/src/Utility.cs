@@ -166,14 +166,14 @@ namespace BrimeVel.Http {
             return builder => {
                 var credentialsValue = credentials?.Invoke();
                 var proxyValue = proxy?.Invoke();
-                // Default credentials are used only when no credentials function was given; a
-                // function that returns null still disables them.
+                // Default credentials and the system proxy settings are used only when no function
+                // was given for them; a function that returns null still disables them.
                 var handler = new BeforeSendCallbackClientHandler() {
                     UseDefaultCredentials = credentials == null,
                     Credentials = credentialsValue,
                     AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
                     Proxy = proxyValue,
-                    UseProxy = proxyValue != null
+                    UseProxy = proxy == null || proxyValue != null
                 };
                 builder.PrimaryHandler = handler;
             };
@@ -204,17 +204,18 @@ namespace BrimeVel.Http {
         [System.Obsolete("Use CreateDefaultMessageHandlerBuilder and HttpClientFactory instead", true)]
         public static BeforeSendCallbackClientHandler GetHttpClientHandler(ICredentials credentials, IWebProxy proxy, CookieContainer cookieContainer) {
             // With null credentials the handler uses the application's default credentials
-            // instead.
+            // instead, and with a null proxy the system proxy settings.
             var handler = new BeforeSendCallbackClientHandler() {
                 UseDefaultCredentials = credentials == null,
                 Credentials = credentials,
                 AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
                 Proxy = proxy,
-                UseProxy = proxy != null
+                UseProxy = true,
+                UseCookies = cookieContainer != null
             };
 
-            // The container is replaced only when one is given; otherwise the handler keeps its
-            // own default.
+            // The container is used only when one is given; otherwise cookies are neither stored
+            // nor sent.
             if (cookieContainer != null) {
                 handler.CookieContainer = cookieContainer;
             }
@@ -857,10 +858,10 @@ namespace BrimeVel.Http {
                 throw new System.ArgumentNullException("relativeUri");
             }
 
-            // Length is the absolute base address plus the relative text; for example a 20
-            // character base and a 2030 character path give 2050, which fails against a limit of
-            // 2048.
-            if (relativeUri.Length + client.BaseAddress.AbsoluteUri.Length > maximumLength) {
+            // Length is the absolute base address, if any, plus the relative text; for example a
+            // 20 character base and a 2030 character path give 2050, which fails against a limit
+            // of 2048.
+            if (relativeUri.Length + (client.BaseAddress?.AbsoluteUri.Length ?? 0) > maximumLength) {
                 throw new System.UriFormatException(
                     string.Format(
                         CultureInfo.InvariantCulture,

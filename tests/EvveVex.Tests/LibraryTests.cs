@@ -95,6 +95,7 @@ namespace EvveVex.Tests {
                 builds++;
                 configure(b);
                 var handler = (BeforeSendCallbackClientHandler) b.PrimaryHandler;
+                Assert.True(handler.UseProxy && handler.Proxy == null); // no proxy function: the system proxy settings
                 handler.BeforeSend += async (a, ct) => { await Task.Delay(50); log.Add("first " + a.Request.Method); };
                 handler.BeforeSend += (a, ct) => { log.Add("second"); return Task.CompletedTask; };
                 handler.ResponseReceived += (a, ct) => {
