@@ -62,6 +62,11 @@ namespace EvveVex.Tests {
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("api/configuration/repositories", new { Name = "Local", Address = "file:///tmp" })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client.PostAsync("api/configuration/repositories", new StringContent("", Encoding.UTF8, "application/json"))).StatusCode);
             Assert.True((await Post("api/configuration/repositories", new { Name = "Folder", Address = new Uri(feed).AbsoluteUri })).IsSuccessStatusCode);
+            var pushes = new StringBuilder();
+            using (_host.Listen(pushes)) {
+                Assert.True((await Post("api/configuration/repositories", new { Name = "Folder", Address = new Uri(feed).AbsoluteUri })).IsSuccessStatusCode);
+                HostProcess.WaitFor(() => HostProcess.Pushed(pushes, "\"Method\":\"RepositoryUpdated\""), TimeSpan.FromSeconds(30));
+            }
 
             // Each package id is listed once, at its latest version: stable unless pre-releases are asked for.
             var packages = JArray.Parse(await _host.Client.GetStringAsync("api/configuration/repositories/Folder/packages"));

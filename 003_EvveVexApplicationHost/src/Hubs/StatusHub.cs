@@ -119,9 +119,7 @@ namespace EvveVex.ApplicationHost.Hubs {
         /// The updated application repository.
         /// </param>
         internal static void OnRepositoryUpdated(ApplicationRepository repository) {
-            // The client callback is named RepositoryUpdatedd, so browser handlers must subscribe
-            // under that exact name to receive this event.
-            GlobalHost.ConnectionManager.GetHubContext<StatusHub>().Clients.All.RepositoryUpdatedd(repository);
+            GlobalHost.ConnectionManager.GetHubContext<StatusHub>().Clients.All.RepositoryUpdated(repository);
         }
 
 
