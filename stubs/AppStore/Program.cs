@@ -28,6 +28,7 @@ namespace AppStore {
 
     private static string s_clientId, s_clientSecret;
     private static int s_expiresIn = 3600;
+    private static bool s_keepRefreshTokens;
     private static readonly ConcurrentDictionary<string, Grant> s_codes = new ConcurrentDictionary<string, Grant>();
     private static readonly ConcurrentDictionary<string, Grant> s_refreshTokens = new ConcurrentDictionary<string, Grant>();
     private static readonly ConcurrentDictionary<string, Grant> s_accessTokens = new ConcurrentDictionary<string, Grant>();
@@ -46,6 +47,7 @@ namespace AppStore {
         { "user=", "The user name the feed requires (basic authentication).", v => user = v },
         { "password=", "The password the feed requires.", v => password = v },
         { "expires-in=", "Access token lifetime in seconds.", v => s_expiresIn = int.Parse(v) },
+        { "keep-refresh-tokens", "Answer a refresh with a new access token only; the refresh token stays valid.", v => s_keepRefreshTokens = v != null },
       };
       try {
         if (options.Parse(args).Count > 0 || s_clientId == null || s_clientSecret == null) {
@@ -126,7 +128,8 @@ namespace AppStore {
     }
 
     /// <summary>
-    /// Exchanges an authorization code or a refresh token for a new access token and refresh token.
+    /// Exchanges an authorization code or a refresh token for a new access token and refresh token (none for a refresh
+    /// with --keep-refresh-tokens).
     /// </summary>
     private static void Token(HttpListenerRequest request, HttpListenerResponse response) {
       string body;
@@ -147,7 +150,7 @@ namespace AppStore {
           }
           break;
         case "refresh_token":
-          if (form["refresh_token"] == null || !s_refreshTokens.TryRemove(form["refresh_token"], out grant)) {
+          if (form["refresh_token"] == null || !(s_keepRefreshTokens ? s_refreshTokens.TryGetValue(form["refresh_token"], out grant) : s_refreshTokens.TryRemove(form["refresh_token"], out grant))) {
             WriteJson(response, 400, new JObject { ["error"] = "invalid_grant" });
             return;
           }
@@ -156,10 +159,15 @@ namespace AppStore {
           WriteJson(response, 400, new JObject { ["error"] = "unsupported_grant_type" });
           return;
       }
-      string accessToken = NewToken(), refreshToken = NewToken();
+      var accessToken = NewToken();
       s_accessTokens[accessToken] = new Grant { UtcExpiry = DateTime.UtcNow.AddSeconds(s_expiresIn) };
-      s_refreshTokens[refreshToken] = new Grant();
-      WriteJson(response, 200, new JObject { ["access_token"] = accessToken, ["expires_in"] = s_expiresIn, ["refresh_token"] = refreshToken });
+      var json = new JObject { ["access_token"] = accessToken, ["expires_in"] = s_expiresIn };
+      if (!s_keepRefreshTokens || form["grant_type"] != "refresh_token") {
+        var refreshToken = NewToken();
+        s_refreshTokens[refreshToken] = new Grant();
+        json["refresh_token"] = refreshToken;
+      }
+      WriteJson(response, 200, json);
     }
 
     /// <summary>

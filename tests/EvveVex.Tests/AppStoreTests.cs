@@ -17,8 +17,8 @@ namespace EvveVex.Tests {
         private const string ClientId = "test-client", Secret = "c3RhbmQtaW4gc2VjcmV0"; // Base64 of "stand-in secret"
         private static readonly TimeSpan Minute = TimeSpan.FromSeconds(60);
 
-        private static AppStoreProcess Store(int expiresIn = 3600) =>
-            new AppStoreProcess(HostedApplicationTests.Packages, $"--client-id {ClientId} --client-secret {Secret} --expires-in {expiresIn}");
+        private static AppStoreProcess Store(int expiresIn = 3600, string options = "") =>
+            new AppStoreProcess(HostedApplicationTests.Packages, $"--client-id {ClientId} --client-secret {Secret} --expires-in {expiresIn} {options}");
 
         private static HostProcess Host(AppStoreProcess store) => new HostProcess("--AppStore", new Dictionary<string, string> {
             ["applicationHostEngine.appStoreBaseUrl"] = store.BaseUrl,
@@ -79,9 +79,11 @@ namespace EvveVex.Tests {
             }
         }
 
-        [Fact]
-        public async Task TheRefreshJobRenewsAnExpiringTokenAndTellsTheApplication() {
-            using (var store = Store(60))
+        [Theory]
+        [InlineData("")]
+        [InlineData("--keep-refresh-tokens")] // the App Store answers a refresh without a new refresh token
+        public async Task TheRefreshJobRenewsAnExpiringTokenAndTellsTheApplication(string storeOptions) {
+            using (var store = Store(60, storeOptions))
             using (var host = Host(store)) {
                 await Link(host, store);
                 HostProcess.WaitFor(() => Told(host) > 0, Minute);

@@ -84,7 +84,7 @@ namespace EvveVex.ApplicationHost.Model {
     /// Parses an OAuth token response. It returns false with an error message when the access or
     /// refresh token is missing or blank.
     /// </summary>
-    private static bool GetTokenInfo(JObject response, out string accessToken, out string refreshToken, out DateTime utcExpiryTime, out string error) {
+    private static bool GetTokenInfo(JObject response, out string accessToken, out string refreshToken, out DateTime utcExpiryTime, out string error, string currentRefreshToken = null) {
       accessToken = null;
       refreshToken = null;
       // The expiry stays at MaxValue when expires_in is absent or not an integer, so the token is
@@ -99,7 +99,8 @@ namespace EvveVex.ApplicationHost.Model {
         return false;
       }
 
-      refreshToken = response.Value<string>("refresh_token");
+      // A refresh may keep the current refresh token and send none.
+      refreshToken = response.Value<string>("refresh_token") ?? currentRefreshToken;
 
       if (string.IsNullOrWhiteSpace(refreshToken)) {
         error = "The OAuth server did not return a refresh token.";
@@ -161,8 +162,8 @@ namespace EvveVex.ApplicationHost.Model {
 
       // This exchange uses a plain HttpClient, so the logging hooks on the named client do not
       // apply here.
-      var httpClient = new HttpClient();
-      var tokenResponseMessage = await httpClient.PostAsync(tokenEndpoint, new FormUrlEncodedContent(new List<KeyValuePair<string, string>>() {
+      using var httpClient = new HttpClient();
+      using var tokenResponseMessage = await httpClient.PostAsync(tokenEndpoint, new FormUrlEncodedContent(new List<KeyValuePair<string, string>>() {
         new KeyValuePair<string, string>("grant_type", "authorization_code"),
         new KeyValuePair<string, string>("code", authorizationCode),
         new KeyValuePair<string, string>("redirect_uri", redirectUri),
@@ -198,7 +199,7 @@ namespace EvveVex.ApplicationHost.Model {
 
       // User info is requested with the new access token as a Bearer token before anything is
       // returned, so a token that cannot read the profile fails the whole sign-in.
-      var userInfoResponseMessage = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, userInfoEndpoint) {
+      using var userInfoResponseMessage = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, userInfoEndpoint) {
         Headers = { Authorization = new AuthenticationHeaderValue("Bearer", accessToken) }
       }, ct).ConfigureAwait(false);
       var userInfoResponseText = await userInfoResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -243,7 +244,7 @@ namespace EvveVex.ApplicationHost.Model {
       s_log.Info("Refreshing OAuth access token.");
 
       // The refresh reuses the client secret and sends the stored refresh token. The server may
-      // rotate that token, so the new one is stored below.
+      // rotate that token, so a new one is stored below; without one the stored one stays.
       var response = await BrimeVel.Http.HttpClientFactory.Default.CreateClient(nameof(AppStoreConnectionInformation)).PostAsync(tokenEndpoint, new FormUrlEncodedContent(new List<KeyValuePair<string, string>>() {
         new KeyValuePair<string, string>("grant_type", "refresh_token"),
         new KeyValuePair<string, string>("refresh_token", RefreshToken),
@@ -268,7 +269,7 @@ namespace EvveVex.ApplicationHost.Model {
       }
 
       var responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-      if (!GetTokenInfo(JObject.Parse(responseText), out var accessToken, out var refreshToken, out var utcExpiryTime, out var errorMessage)) {
+      if (!GetTokenInfo(JObject.Parse(responseText), out var accessToken, out var refreshToken, out var utcExpiryTime, out var errorMessage, RefreshToken)) {
         throw new ConnectionException("An error occurred while processing an access token refresh response: " + errorMessage);
       }
 
@@ -302,7 +303,8 @@ namespace EvveVex.ApplicationHost.Model {
     internal async Task<bool> Validate(HttpMethod method, Uri endpoint, ILog log, CancellationToken ct) {
       // Any success status counts as valid. Every other status, such as 401, returns false, while
       // network failures throw to the caller.
-      var response = await new HttpClient().SendAsync(new HttpRequestMessage(method, endpoint) {
+      using var httpClient = new HttpClient();
+      using var response = await httpClient.SendAsync(new HttpRequestMessage(method, endpoint) {
         Headers = { Authorization = new AuthenticationHeaderValue("Bearer", AccessToken) }
       }, ct).ConfigureAwait(false);
       var responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
