@@ -114,6 +114,11 @@ namespace EvveVex.ApplicationHost {
     private static bool _isRunning;
 
     /// <summary>
+    /// Indicates if the App Store access token handler has been added.
+    /// </summary>
+    private static bool _isAppStoreTokenHandlerAdded;
+
+    /// <summary>
     /// Indicates if debug mode is enabled.
     /// </summary>
     private static bool _debugMode;
@@ -1184,9 +1189,10 @@ namespace EvveVex.ApplicationHost {
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        if (ApplicationHostUtility.AppStoreMode) {
-          // The handler is attached on every Start in App Store mode and is never removed, so
-          // restarting the engine in the same process adds another subscription.
+        if (ApplicationHostUtility.AppStoreMode && !_isAppStoreTokenHandlerAdded) {
+          // The handler is attached on the first Start in App Store mode only; it reads the current
+          // managers, so restarting the engine in the same process needs no second subscription.
+          _isAppStoreTokenHandlerAdded = true;
           ApplicationHostUtility.AppStoreConnectionTokenUpdated += connectionInfo => {
             DataSourceManager.DependencyResolver
               .GetHostingEnvironment()
@@ -1397,9 +1403,10 @@ namespace EvveVex.ApplicationHost {
       }
       catch (OperationCanceledException) {
         Log.Warn("Cancellation of engine startup was requested.");
-        // Cancelled startup tears down whatever was brought up so far; Stop only acts if
-        // _isRunning was already set, so a cancellation before that point leaves nothing to undo.
-        Stop(TimeSpan.Zero);
+        // Cancelled startup tears down whatever was brought up so far, with the same grace period
+        // as a normal stop; Stop only acts if _isRunning was already set, so a cancellation before
+        // that point leaves nothing to undo.
+        Stop(TimeSpan.FromSeconds(10));
       }
     }
 

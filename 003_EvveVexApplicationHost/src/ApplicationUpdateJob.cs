@@ -95,9 +95,14 @@ namespace EvveVex.ApplicationHost {
                 Log.Error(string.Format(CultureInfo.InvariantCulture, "An error occurred while updating application {0}.", application.Name), e);
               }
 
-              // Start application if required.
+              // Start application if required; a failed start is logged and the loop moves on too.
               if (startApplication && !ApplicationHostEngine.IsRunning(application, out var runtimeStatus)) {
-                await ApplicationHostEngine.StartApplication(application, false, ct).ConfigureAwait(false);
+                try {
+                  await ApplicationHostEngine.StartApplication(application, false, ct).ConfigureAwait(false);
+                }
+                catch (Exception e) {
+                  Log.Error(string.Format(CultureInfo.InvariantCulture, "An error occurred while starting application {0}.", application.Name), e);
+                }
               }
             }
           }
