@@ -58,9 +58,14 @@ namespace EvveVex.ApplicationHost {
     /// <returns></returns>
     private static ServiceController GetServiceInstance() {
       // A throwaway instance is created only to read the service name set in InitializeComponent,
-      // so the name lives in one place.
-      var server = new ApplicationHostService();
-      return ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals(server.ServiceName));
+      // so the name lives in one place. The controllers of the other services are released.
+      using var server = new ApplicationHostService();
+      var services = ServiceController.GetServices();
+      var service = services.FirstOrDefault(s => s.ServiceName.Equals(server.ServiceName));
+      foreach (var other in services.Where(s => s != service)) {
+        other.Dispose();
+      }
+      return service;
     }
 
 
@@ -69,7 +74,8 @@ namespace EvveVex.ApplicationHost {
     /// </summary>
     /// <returns></returns>
     internal static bool IsInstalled() {
-      return GetServiceInstance() != null;
+      using var svc = GetServiceInstance();
+      return svc != null;
     }
 
     /// <summary>
@@ -77,7 +83,7 @@ namespace EvveVex.ApplicationHost {
     /// </summary>
     /// <returns></returns>
     internal static ServiceControllerStatus GetStatus() {
-      var svc = GetServiceInstance();
+      using var svc = GetServiceInstance();
       if (svc != null) {
         return svc.Status;
       }
@@ -90,7 +96,7 @@ namespace EvveVex.ApplicationHost {
     /// Starts the service.
     /// </summary>
     internal static void StartService() {
-      var svc = GetServiceInstance();
+      using var svc = GetServiceInstance();
       if (svc == null) {
         return;
       }
@@ -107,7 +113,7 @@ namespace EvveVex.ApplicationHost {
     /// Stops the service.
     /// </summary>
     internal static void StopService() {
-      var svc = GetServiceInstance();
+      using var svc = GetServiceInstance();
       if (svc == null) {
         return;
       }

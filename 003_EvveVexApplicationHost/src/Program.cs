@@ -328,7 +328,7 @@ namespace EvveVex.ApplicationHost {
           Console.ForegroundColor = ConsoleColor.Yellow;
           Console.WriteLine("Starting EvveVex service " + serviceName + ".");
           Console.ResetColor();
-          var controller = new ServiceController("IPDC$" + serviceName);
+          using var controller = new ServiceController("IPDC$" + serviceName);
           controller.Start();
           try {
             // A timeout still leaves the service installed; only the exit code reports the
@@ -397,7 +397,7 @@ namespace EvveVex.ApplicationHost {
         if (answer.Equals("Y", StringComparison.OrdinalIgnoreCase)) {
 
           Console.WriteLine("Stopping service " + serviceName + ".");
-          var controller = new ServiceController("IPDC$" + serviceName);
+          using var controller = new ServiceController("IPDC$" + serviceName);
           // Stop is sent only when the service is not already stopping, which avoids an error from
           // a second stop request. The wait has no timeout, so a service that hangs blocks the
           // uninstall.
@@ -509,6 +509,9 @@ namespace EvveVex.ApplicationHost {
       if (save) {
         group.Save();
       }
+      group.Dispose();
+      domainContext?.Dispose();
+      localContext.Dispose();
 
     }
 

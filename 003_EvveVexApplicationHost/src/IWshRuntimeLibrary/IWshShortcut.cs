@@ -12,6 +12,7 @@ namespace IWshRuntimeLibrary {
   [ComImport]
   [DefaultMember("FullName")]
   [Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+  [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
   public interface IWshShortcut {
     /// <summary>
     /// DispId 0 is the default member, which is why FullName is also marked as the DefaultMember.
