@@ -177,7 +177,7 @@ namespace EvveVex.ApplicationHost.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Delete Data Source.
+        ///   Looks up a localized string similar to Delete Event Source.
         /// </summary>
         public static string EvveVexEditor_EventSourceDeleteCaption {
             get {
