@@ -584,7 +584,7 @@ namespace BrimeVel.Common.Linq {
 
             // A standard .NET time span wins first, so "5" reads as five days, not as a count
             // without a unit.
-            if (TimeSpan.TryParse(s, out _)) {
+            if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out _)) {
                 // Can be treated as a standard .NET TimeSpan
                 m = null;
                 return true;
