@@ -147,7 +147,7 @@ namespace EvveVex.Pipelines
       BitConverter.GetBytes(MessageType).CopyTo(bytes, offset + MessageIdLength + DirectionFlagLength);
       // Throws InvalidOperationException when SetContentLength was never called, so a header built
       // by the public constructor must get a content length before it is written.
-      BitConverter.GetBytes(ContentLength!.Value).CopyTo(bytes, offset + MessageIdLength + DirectionFlagLength + MessageTypeLength);
+      BitConverter.GetBytes(ContentLength.Value).CopyTo(bytes, offset + MessageIdLength + DirectionFlagLength + MessageTypeLength);
     }
 
 
@@ -188,7 +188,7 @@ namespace EvveVex.Pipelines
       // Bytes past the header belong to the content and are ignored here.
       var slice = bytes.Slice(0, HeaderLength);
 
-      var requestId = new Guid(slice
+      var messageId = new Guid(slice
         .Slice(0, MessageIdLength)
         .ToArray()
       );
@@ -196,24 +196,24 @@ namespace EvveVex.Pipelines
         .Slice(MessageIdLength, DirectionFlagLength)
         .ToArray()
         .First();
-      var reqType = BitConverter.ToUInt16(slice
+      var messageType = BitConverter.ToUInt16(slice
         .Slice(MessageIdLength + DirectionFlagLength, MessageTypeLength)
         .ToArray()
         , 0
       );
       // The length is read as a signed Int32 and is not range-checked, so a negative value can
       // come back from the wire.
-      var reqLength = BitConverter.ToInt32(slice
+      var contentLength = BitConverter.ToInt32(slice
         .Slice(MessageIdLength + DirectionFlagLength + MessageTypeLength)
         .ToArray()
         , 0
       );
 
       return new RawMessageHeader(
-        requestId,
+        messageId,
         direction == 0 ? RawMessageDirection.Request : RawMessageDirection.Response,
-        reqType, 
-        reqLength
+        messageType, 
+        contentLength
       );
     }
 
