@@ -758,9 +758,7 @@ namespace BrimeVel.Http {
         /// </returns>
         public static string GetRequestUri(System.IFormatProvider formatProvider, string format, params object[] args) {
             if (format == null) {
-                // The exception names the parameter "format" by reusing the constant whose value
-                // is "format".
-                throw new System.ArgumentNullException(DefaultQueryStringFormatMappingParameterName);
+                throw new System.ArgumentNullException("format");
             }
             
             var formatProviderInternal = UrlParameterFormatter.GetFormatProvider(formatProvider);
