@@ -54,7 +54,7 @@ namespace EvveVex.Tests {
         }
 
         /// <summary>The built program, beside this test project in the same configuration.</summary>
-        public static string ExePath => Path.Combine(BuildOutput("003_EvveVexApplicationHost"), "EvveVex.ApplicationHost.exe");
+        public static string ExePath => Path.Combine(BuildOutput("EvveVex.ApplicationHost"), "EvveVex.ApplicationHost.exe");
 
         /// <summary>The build output (bin/&lt;configuration&gt;/net48) of the repository's <paramref name="projectFolder"/>, in this test project's configuration.</summary>
         internal static string BuildOutput(string projectFolder) {
