@@ -535,11 +535,11 @@ namespace EvveVex.ApplicationHost {
       
       var shell = new WshShell();
 
-      var aprSettingsShortcut = Path.Combine(serviceShortcutsDir, "Configure EvveVex.lnk");
-      IWshShortcut aprSettingsLink = (IWshShortcut)shell.CreateShortcut(aprSettingsShortcut);
-      aprSettingsLink.TargetPath = Assembly.GetExecutingAssembly().Location;
-      aprSettingsLink.Description = "Configure EvveVex";
-      aprSettingsLink.Save();
+      var configureShortcutPath = Path.Combine(serviceShortcutsDir, "Configure EvveVex.lnk");
+      IWshShortcut configureShortcut = (IWshShortcut)shell.CreateShortcut(configureShortcutPath);
+      configureShortcut.TargetPath = Assembly.GetExecutingAssembly().Location;
+      configureShortcut.Description = "Configure EvveVex";
+      configureShortcut.Save();
 
     }
 

@@ -33,7 +33,7 @@ namespace EvveVex.ApplicationHost
             var serviceName = Context.Parameters["servicename"];
             // A missing "asc" parameter gives false; a value other than "true" or "false" throws a
             // FormatException and stops the install.
-            var autoStart = Convert.ToBoolean(Context.Parameters["asc"]);
+            var isAppStoreConnect = Convert.ToBoolean(Context.Parameters["asc"]);
             if (!String.IsNullOrWhiteSpace(serviceName))
             {
                 serviceInstaller.ServiceName = ServiceNamePrefix + serviceName;
@@ -45,7 +45,7 @@ namespace EvveVex.ApplicationHost
                 }
                 serviceInstaller.DisplayName = "Fabrikam EvveVex (" + serviceName + ")";
                 // /AppStore is passed to the service only when "asc" is true.
-                Context.Parameters["assemblypath"] = autoStart
+                Context.Parameters["assemblypath"] = isAppStoreConnect
                     ? Context.Parameters["assemblypath"] + " /name:\"" + serviceName + "\" /AppStore"
                     : Context.Parameters["assemblypath"] + " /name:\"" + serviceName + "\"";
             }

@@ -25,7 +25,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(ApplicationsController));
 
         // The application manager.
-        private readonly IApplicationManager _repo;
+        private readonly IApplicationManager _applicationManager;
 
 
         /// <summary>
@@ -34,8 +34,8 @@ namespace EvveVex.ApplicationHost.Controllers {
         public ApplicationsController() {
             // The manager is resolved per controller instance; a missing registration fails
             // construction, so every request to this controller fails until one is registered.
-            _repo = ApplicationHostUtility.DependencyResolver.Resolve<IApplicationManager>();
-            if (_repo == null) {
+            _applicationManager = ApplicationHostUtility.DependencyResolver.Resolve<IApplicationManager>();
+            if (_applicationManager == null) {
                 throw new InvalidOperationException(Resources.ApplicationManagerIsUndefined);
             }
         }
@@ -56,7 +56,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [ResponseType(typeof(IEnumerable<EvveVex.ApplicationHost.Model.EvveVexApplication>))]
         public async Task<IHttpActionResult> GetApplications(CancellationToken cancellationToken) {
             try {
-                var result = await _repo.GetApplications().ConfigureAwait(false);
+                var result = await _applicationManager.GetApplications().ConfigureAwait(false);
                 // Checked only after the fetch completes, so a cancelled request still does the
                 // lookup but returns 204 instead of a body.
                 cancellationToken.ThrowIfCancellationRequested();
@@ -90,7 +90,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [ResponseType(typeof(EvveVex.ApplicationHost.Model.EvveVexApplication))]
         public async Task<IHttpActionResult> GetApplication(string name, CancellationToken cancellationToken) {
             try {
-                var result = await _repo.GetApplication(name).ConfigureAwait(false);
+                var result = await _applicationManager.GetApplication(name).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (result == null) {
                     return NotFound();
@@ -125,7 +125,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [ModelStateValidation]
         public async Task<IHttpActionResult> CreateOrUpdateApplication(EvveVexApplication value, CancellationToken cancellationToken) {
             try {
-                var existing = await _repo.GetApplication(value.Name).ConfigureAwait(false);
+                var existing = await _applicationManager.GetApplication(value.Name).ConfigureAwait(false);
                 // Only an existing read-only definition blocks the call; a new name is always
                 // passed on to be created.
                 if (existing?.IsReadOnly == true) {
@@ -133,7 +133,7 @@ namespace EvveVex.ApplicationHost.Controllers {
                 }
                 // The cancellation token is never checked here, so a cancelled request still
                 // writes the definition.
-                await _repo.CreateOrUpdateApplication(value).ConfigureAwait(false);
+                await _applicationManager.CreateOrUpdateApplication(value).ConfigureAwait(false);
                 return StatusCode(HttpStatusCode.NoContent);
             }
             catch (Exception e) {
@@ -160,7 +160,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [Route("{name}")]
         public async Task<IHttpActionResult> DeleteApplication(string name, CancellationToken cancellationToken) {
             try {
-                var existing = await _repo.GetApplication(name).ConfigureAwait(false);
+                var existing = await _applicationManager.GetApplication(name).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (existing == null) {
                     return NotFound();
@@ -170,7 +170,7 @@ namespace EvveVex.ApplicationHost.Controllers {
                 if (existing.IsReadOnly) {
                     return BadRequest(Resources.ApplicationManager_IsReadOnly);
                 }
-                await _repo.DeleteApplication(name).ConfigureAwait(false);
+                await _applicationManager.DeleteApplication(name).ConfigureAwait(false);
                 return StatusCode(HttpStatusCode.NoContent);
             }
             catch (Exception e) {
@@ -194,7 +194,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [Route("{name}/start")]
         public async Task<IHttpActionResult> StartApplication(string name, CancellationToken cancellationToken) {
             try {
-                var app = await _repo.GetApplication(name).ConfigureAwait(false);
+                var app = await _applicationManager.GetApplication(name).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (app == null) {
                     return NotFound();
@@ -242,7 +242,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [Route("{name}/stop")]
         public async Task<IHttpActionResult> StopApplication(string name, CancellationToken cancellationToken) {
             try {
-                var app = await _repo.GetApplication(name).ConfigureAwait(false);
+                var app = await _applicationManager.GetApplication(name).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (app == null) {
                     return NotFound();
@@ -284,7 +284,7 @@ namespace EvveVex.ApplicationHost.Controllers {
         [Route("{name}/restart")]
         public async Task<IHttpActionResult> RestartApplication(string name, CancellationToken cancellationToken, bool update = false) {
             try {
-                var app = await _repo.GetApplication(name).ConfigureAwait(false);
+                var app = await _applicationManager.GetApplication(name).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (app == null) {
                     return NotFound();
