@@ -1580,9 +1580,9 @@ namespace EvveVex.ApplicationHost {
           if (ApplicationHostUtility.AppStoreMode &&
               connectionInfo != null &&
               application.IsAppStoreApplication) {
-            startupArgs["appStore.appStoreMode"] = Convert.ToString(true);
-            startupArgs["appStore.appStoreEndpoint"] = ApplicationHostUtility.AppStoreUrl.ToString();
-            startupArgs["appStore.appStoreConnectEndpoint"] = ApplicationHostUtility.AppStoreConnectUrl.ToString();
+            startupArgs[HostedApplication.AppStoreModeParameterName] = Convert.ToString(true);
+            startupArgs[HostedApplication.AppStoreEndpointParameterName] = ApplicationHostUtility.AppStoreUrl.ToString();
+            startupArgs[HostedApplication.AppStoreConnectEndpointParameterName] = ApplicationHostUtility.AppStoreConnectUrl.ToString();
           }
           var appDomain = ApplicationRunner.Run(
             _hostProxy,

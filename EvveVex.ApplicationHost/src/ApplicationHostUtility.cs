@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 using EvveVex.ApplicationHost.Model;
+using EvveVex.ApplicationHost.PackageManagement;
 using EvveVex.ApplicationHost.Properties;
 
 using Nancy.Helpers;
@@ -533,7 +534,7 @@ namespace EvveVex.ApplicationHost {
         PackageName = ApplicationSettings.Get(AppStorePackageSettingName),
         PackageVersion = "0.0.0.0",
         AllowPreReleasePackages = false,
-        RepositoryName = "BrimeVel App Store"
+        RepositoryName = PackageManagementUtility.DefaultAppStoreRepositoryName
       };
     }
 
@@ -588,7 +589,7 @@ namespace EvveVex.ApplicationHost {
       }
       // Both the flag and the repository name must match; the name comparison ignores case.
       return application.IsAppStoreApplication
-        && string.Equals(application.RepositoryName, "BrimeVel App Store", StringComparison.OrdinalIgnoreCase);
+        && string.Equals(application.RepositoryName, PackageManagementUtility.DefaultAppStoreRepositoryName, StringComparison.OrdinalIgnoreCase);
     }
 
   }

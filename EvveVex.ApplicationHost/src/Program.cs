@@ -300,7 +300,7 @@ namespace EvveVex.ApplicationHost {
         // The installer is given the bare name; the service it registers is "IPDC$" plus that
         // name, which is why the recovery options and ServiceController below add the prefix.
         ManagedInstallerClass.InstallHelper(new List<string> { "/servicename=" + serviceName, "/dependencies=" + string.Join(",", dependencies ?? new string[0]), string.Format("/asc={0}", isAppStoreConnect), Assembly.GetExecutingAssembly().Location }.ToArray());
-        ProjectInstaller.SetServiceRecoveryOptions("IPDC$" + serviceName);
+        ProjectInstaller.SetServiceRecoveryOptions(ProjectInstaller.ServiceNamePrefix + serviceName);
 
         // Location is already absolute, so Path.Combine returns it unchanged.
         var filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Assembly.GetExecutingAssembly().Location);
@@ -328,7 +328,7 @@ namespace EvveVex.ApplicationHost {
           Console.ForegroundColor = ConsoleColor.Yellow;
           Console.WriteLine("Starting EvveVex service " + serviceName + ".");
           Console.ResetColor();
-          using var controller = new ServiceController("IPDC$" + serviceName);
+          using var controller = new ServiceController(ProjectInstaller.ServiceNamePrefix + serviceName);
           controller.Start();
           try {
             // A timeout still leaves the service installed; only the exit code reports the
@@ -397,7 +397,7 @@ namespace EvveVex.ApplicationHost {
         if (answer.Equals("Y", StringComparison.OrdinalIgnoreCase)) {
 
           Console.WriteLine("Stopping service " + serviceName + ".");
-          using var controller = new ServiceController("IPDC$" + serviceName);
+          using var controller = new ServiceController(ProjectInstaller.ServiceNamePrefix + serviceName);
           // Stop is sent only when the service is not already stopping, which avoids an error from
           // a second stop request. The wait has no timeout, so a service that hangs blocks the
           // uninstall.
