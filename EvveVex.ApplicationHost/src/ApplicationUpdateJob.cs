@@ -96,7 +96,7 @@ namespace EvveVex.ApplicationHost {
               }
 
               // Start application if required; a failed start is logged and the loop moves on too.
-              if (startApplication && !ApplicationHostEngine.IsRunning(application, out var runtimeStatus)) {
+              if (startApplication && !ApplicationHostEngine.IsRunning(application, out _)) {
                 try {
                   await ApplicationHostEngine.StartApplication(application, false, ct).ConfigureAwait(false);
                 }

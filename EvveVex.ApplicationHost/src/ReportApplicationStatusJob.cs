@@ -31,7 +31,7 @@ namespace EvveVex.ApplicationHost
         {
             // The report runs as a host background task with its cancellation token, so Execute
             // returns null at once, before the report completes.
-            DependencyResolverExtensions.GetHostingEnvironment(DataSourceManager.DependencyResolver)
+            DataSourceManager.DependencyResolver.GetHostingEnvironment()
                 .RegisterBackgroundTask("Report application status", ct =>
                 {
                     return ApplicationHostEngine.ReportApplicationStatus(ct);

@@ -307,7 +307,7 @@ namespace EvveVex.ApplicationHost.Model {
       using var response = await httpClient.SendAsync(new HttpRequestMessage(method, endpoint) {
         Headers = { Authorization = new AuthenticationHeaderValue("Bearer", AccessToken) }
       }, ct).ConfigureAwait(false);
-      var responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+      await response.Content.ReadAsStringAsync().ConfigureAwait(false);
       return response.IsSuccessStatusCode;
     }
 

@@ -47,7 +47,7 @@ namespace EvveVex.ApplicationHost.PackageManagement {
 
             // Every repository the default factory creates gets its HTTP client from here, so the
             // URI must match the address of a configured repository exactly or creation fails.
-            PackageRepositoryFactory.Default.HttpClientFactory = new Func<Uri, IHttpClient>((repositoryUri) => {
+            PackageRepositoryFactory.Default.HttpClientFactory = (repositoryUri) => {
 #pragma warning disable CS0618 // 'ApplicationRepository.GetNuGetHttpClient()' is obsolete
                 // Find the configured repository that matches the URI.
                 var repositoryManagerService = ApplicationHostUtility.GetService<IRepositoryManager>(true);
@@ -69,7 +69,7 @@ namespace EvveVex.ApplicationHost.PackageManagement {
                 };
                 return nugetHttpClient;
 #pragma warning restore CS0618
-            });
+            };
         }
 
 
@@ -277,8 +277,7 @@ namespace EvveVex.ApplicationHost.PackageManagement {
         internal static IPackage GetPackage(IPackageManager packageManager, string id, bool allowPreReleasePackages) {
             // A null version leaves the choice of version to the repository, and the local
             // repository is not searched.
-            var package = packageManager.SourceRepository.FindPackage(id, (SemanticVersion)null, null, allowPreReleasePackages, false);
-            return package;
+            return packageManager.SourceRepository.FindPackage(id, (SemanticVersion)null, null, allowPreReleasePackages, false);
         }
 
 
