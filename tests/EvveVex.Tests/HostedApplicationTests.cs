@@ -83,7 +83,7 @@ namespace EvveVex.Tests {
             IsRunning(host, name) && Log(host, name).Split('\n').Count(l => l.Contains("Sample application started as " + name)) == count);
 
         [Fact]
-        public void Job12_ApplicationsAreInstalledRunUpdatedControlledAndDeleted() {
+        public void ApplicationsAreInstalledRunUpdatedControlledAndDeleted() {
             var pushes = new StringBuilder();
             using (_host.Listen(pushes)) {
                 Create(_host, "Folder", Copy("1.0.0", Path.Combine(_host.Folder, "folder")));
@@ -109,7 +109,7 @@ namespace EvveVex.Tests {
         }
 
         [Fact]
-        public void Job13_NewerVersionsAreInstalledByTheScheduledJobAndRestartAndAFailedInstallIsRolledBack() {
+        public void NewerVersionsAreInstalledByTheScheduledJobAndRestartAndAFailedInstallIsRolledBack() {
             var feed = Copy("1.0.0", Path.Combine(_host.Folder, "updates"));
             Create(_host, "Scheduled", feed, autoUpdate: true);
             Post(_host, "api/configuration/applications", Application("Restarted", "Scheduled", true));
@@ -138,7 +138,7 @@ namespace EvveVex.Tests {
         }
 
         [Fact]
-        public void Job13_UpdatesAreCheckedForAtStartup() {
+        public void UpdatesAreCheckedForAtStartup() {
             var data = Path.Combine(_host.Folder, "startup");
             var feed = Copy("1.0.0", Path.Combine(data, "feed"));
             var settings = new Dictionary<string, string> { ["applicationHostEngine.appData"] = Path.Combine(data, "data") };
@@ -154,7 +154,7 @@ namespace EvveVex.Tests {
         }
 
         [Fact]
-        public void Job14_CleanupRemovesUnusedPackagesAndTheStatusReportIsPushed() {
+        public void CleanupRemovesUnusedPackagesAndTheStatusReportIsPushed() {
             HostTests.WritePackage(Path.Combine(_host.Folder, "feed"), "Other.Sample", "1.0.0", Path.Combine(Packages, "..", "SampleApplication.dll"), "SampleApplication.dll");
             Create(_host, "Kept", _fixture.Feed.BaseUrl + "/cleanup/", credentials: new { UserName = "u", Password = "p" });
             Post(_host, "api/configuration/applications", Application("Dropped", "Kept", true, package: "Other.Sample"));
@@ -173,7 +173,7 @@ namespace EvveVex.Tests {
         }
 
         [Fact]
-        public void Job15_MessagesGoBothWaysAndTheApplicationAsksToStopAndRestart() {
+        public void MessagesGoBothWaysAndTheApplicationAsksToStopAndRestart() {
             var pushes = new StringBuilder();
             using (_host.Listen(pushes)) {
                 Create(_host, "Messages", Copy("1.0.0", Path.Combine(_host.Folder, "messages")));
@@ -194,7 +194,7 @@ namespace EvveVex.Tests {
         }
 
         [Fact]
-        public void Job16_CreatingARepositoryDownloadsItsPackages() {
+        public void CreatingARepositoryDownloadsItsPackages() {
             using (var host = new HostProcess("", new Dictionary<string, string> { ["applicationHostEngine.downloadRepositoryPackagesOnCreateOrUpdate"] = "true" })) {
                 var feed = Copy("1.0.0", Path.Combine(host.Folder, "feed"));
                 Post(host, "api/configuration/repositories", new { Name = "Downloaded", Address = new Uri(feed).AbsoluteUri });
@@ -203,7 +203,7 @@ namespace EvveVex.Tests {
         }
 
         [Fact]
-        public void Job18_LicenceIsInvalidAnUpdateIsStoredAndRefusedAndEvveVexConfigIsMerged() {
+        public void LicenceIsInvalidAnUpdateIsStoredAndRefusedAndEvveVexConfigIsMerged() {
             Create(_host, "Licensed", Copy("1.0.0", Path.Combine(_host.Folder, "licensed")));
             WaitStarted(_host, "Licensed", 1);
             Assert.Contains("The application does not have a valid EvveVex licence.", Log(_host, "Licensed"));
