@@ -365,7 +365,7 @@ namespace EvveVex.ApplicationHost.Properties {
         ///
         /// --&gt;
         ///
-        /// &lt;log4net threshold=&quot;INFORM&quot;&gt;
+        /// &lt;log4net threshold=&quot;INFO&quot;&gt;
         ///
         ///  &lt;root&gt;
         ///    &lt;level value=&quot;INFO&quot;/&gt;
