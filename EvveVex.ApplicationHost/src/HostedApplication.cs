@@ -205,7 +205,7 @@ namespace EvveVex.ApplicationHost {
 
         // Copy the file...
         using (var writer = new StreamWriter(evveVexConfigFile.FullName)) {
-          writer.WriteLine(global::EvveVex.ApplicationHost.Properties.Resources.EvveVexConfig);
+          writer.WriteLine(Resources.EvveVexConfig);
         }
       }
 

@@ -81,7 +81,7 @@ namespace EvveVex.ApplicationHost {
     public bool AppStoreMode {
       get {
         // Keys are looked up case-insensitively, since the dictionary uses OrdinalIgnoreCase.
-        if (!AdditionalParameters.TryGetValue("appStore.appStoreMode", out var v))
+        if (!AdditionalParameters.TryGetValue(HostedApplication.AppStoreModeParameterName, out var v))
           return false;
 
         // Convert.ToBoolean accepts only "True" or "False" in any case and throws FormatException
@@ -96,7 +96,7 @@ namespace EvveVex.ApplicationHost {
     public string AppStoreEndpointUrl {
       get {
         // A missing key yields null rather than an empty string.
-        if (!AdditionalParameters.TryGetValue("appStore.appStoreEndpoint", out var v))
+        if (!AdditionalParameters.TryGetValue(HostedApplication.AppStoreEndpointParameterName, out var v))
           return null;
 
         return v;
@@ -108,7 +108,7 @@ namespace EvveVex.ApplicationHost {
     /// </summary>
     public string AppStoreConnectEndpointUrl {
       get {
-        if (!AdditionalParameters.TryGetValue("appStore.appStoreConnectEndpoint", out var v))
+        if (!AdditionalParameters.TryGetValue(HostedApplication.AppStoreConnectEndpointParameterName, out var v))
           return null;
 
         return v;

@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.Remoting;
-using AppDomain = System.AppDomain;
 
 namespace EvveVex.ApplicationHost
 {

@@ -3,7 +3,6 @@ using System.IO;
 using EvveVex.ApplicationHost.Properties;
 using EvveVex.Model;
 using log4net;
-using AppDomain = System.AppDomain;
 
 namespace EvveVex.ApplicationHost
 {
