@@ -19,10 +19,10 @@ namespace BrimeVel.Common {
         public static int GetInitialCollectionCapacity(int estimatedLength) {
             // Rounds up to the next power of two, so 5 gives 8 and 100 gives 128; an exact power
             // such as 16 stays 16.
-            var bytes = (int) Math.Pow(2, Math.Ceiling(Math.Log(estimatedLength, 2)));
+            var capacity = (int) Math.Pow(2, Math.Ceiling(Math.Log(estimatedLength, 2)));
             // Values below 4, including the results for 0, 1 and negative lengths, fall back to a
             // floor of 4.
-            return bytes < 4 ? 4 : bytes;
+            return capacity < 4 ? 4 : capacity;
         }
     }
 }

@@ -284,7 +284,7 @@ namespace BrimeVel.Common.Security {
 
             // A wrong key or a different machine makes Unprotect throw CryptographicException.
             // Text that is not Base64 throws FormatException before that.
-            var cipherText = ProtectedData.Unprotect(
+            var decryptedBytes = ProtectedData.Unprotect(
                 Convert.FromBase64String(text),
                 key,
                 DataProtectionScope.LocalMachine
@@ -292,7 +292,7 @@ namespace BrimeVel.Common.Security {
 
             // The salt is removed only after unprotecting, because the size bits are inside the
             // protected payload.
-            return Encoding.UTF8.GetString(RemoveSalt(cipherText));
+            return Encoding.UTF8.GetString(RemoveSalt(decryptedBytes));
         }
 
         /// <summary>
